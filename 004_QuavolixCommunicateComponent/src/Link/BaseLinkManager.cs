@@ -1,0 +1,197 @@
+using Quavolix.Communicate.Common.Buffer;
+using Quavolix.Communicate.Component.Log;
+using Quavolix.Communicate.Component.Protocol;
+using Quavolix.Communicate.Core.Event;
+using Quavolix.Communicate.Core.Interface;
+using Quavolix.Communicate.Core.LinkToken;
+using Quavolix.Communicate.Core.Package;
+using System;
+using System.Collections.Concurrent;
+using System.Net.Sockets;
+using System.Text;
+
+namespace Quavolix.Communicate.Component.Link
+{
+	public abstract class BaseLinkManager : ILinkManager
+	{
+		private ConcurrentDictionary<string, Socket> _SocketDict = new ConcurrentDictionary<string, Socket>();
+
+		private string _ServerIdentity;
+
+		public virtual string ServerIdentity
+		{
+			get => _ServerIdentity;
+			private set => _ServerIdentity = value;
+		}
+
+		public virtual void OnRecieveLink(SocketLinkToken socketLink)
+		{
+			try
+			{
+				StringBuffer _OriginalPackages;
+				StringBuffer packetsFromDatagram = PackageTool.GetPacketsFromDatagram(socketLink.DataBuffer, out _OriginalPackages);
+				string text = string.Empty;
+				if (packetsFromDatagram.Count > 0)
+				{
+					text = ProtocolTool.GetPacketIdentity(packetsFromDatagram[0]);
+				}
+				if (_OriginalPackages != null)
+				{
+					TriggerOriginalPackagesCatch(ServerIdentity, text, PackageType.Recived, _OriginalPackages);
+				}
+				if (!string.IsNullOrEmpty(text))
+				{
+					socketLink.Identity = text;
+					RegistLink(text, socketLink.ConnectSocket);
+				}
+				for (int i = 0; i < packetsFromDatagram.Count; i++)
+				{
+					PackageEntity packageEntity = new PackageEntity
+					{
+						Datagram = packetsFromDatagram[i],
+						Packet = packetsFromDatagram[++i],
+						MN = text
+					};
+					TriggerRecievePacket(ServerIdentity, packageEntity);
+				}
+			}
+			catch (Exception ex)
+			{
+				ExceptionLogger.Write($"OnRecieveLink错误信息{ex.Message},StackTrace={ex.StackTrace},TargetSite={ex.TargetSite}");
+			}
+		}
+
+		public void OnCloseLink(SocketLinkToken socketLink)
+		{
+			try
+			{
+				if (socketLink != null && socketLink.Identity != null && _SocketDict.ContainsKey(socketLink.Identity))
+				{
+					Socket value;
+					_SocketDict.TryRemove(socketLink.Identity, out value);
+				}
+			}
+			catch (Exception ex)
+			{
+				ExceptionLogger.Write($"错误信息{ex.Message},StackTrace={ex.StackTrace},TargetSite={ex.TargetSite}");
+			}
+		}
+
+		public virtual void OnRecievePacket(string target, PackageEntity packageEntity)
+		{
+			if (!(target != ServerIdentity))
+			{
+				StringBuffer stringBuffer = new StringBuffer(2);
+				string mN = packageEntity.MN;
+				PackageEntity packageEntity2 = null;
+				Socket socket = FindLink(mN);
+				if (socket == null)
+				{
+					packageEntity2 = new PackageEntity
+					{
+						Datagram = ProtocolTool.Notice("L", mN, packageEntity.QN),
+						MN = packageEntity.MN
+					};
+					TriggerRecievePacket(ServerIdentity, packageEntity2);
+				}
+				else if (packageEntity.Datagram.Contains("PolId=,") || packageEntity.Datagram.Contains("PolId=;") || packageEntity.Datagram.Contains("PolId=&"))
+				{
+					packageEntity2 = new PackageEntity
+					{
+						Datagram = ProtocolTool.NoticeLossPoll(packageEntity.MN, packageEntity.QN),
+						MN = packageEntity.MN,
+						QN = packageEntity.QN
+					};
+					TriggerRecievePacket(ServerIdentity, packageEntity2);
+				}
+				else
+				{
+					string text = PackageTool.PackDatagramOfPacket(packageEntity.Datagram);
+					byte[] bytes = Encoding.UTF8.GetBytes(text);
+					try
+					{
+						stringBuffer.Push("send:" + text);
+						socket.Send(bytes, 0, bytes.Length, SocketFlags.None);
+						if (stringBuffer != null)
+						{
+							TriggerOriginalPackagesCatch(ServerIdentity, mN, PackageType.Send, stringBuffer);
+						}
+					}
+					catch (Exception)
+					{
+						packageEntity2 = new PackageEntity
+						{
+							Datagram = ProtocolTool.Notice("F", mN, packageEntity.QN),
+							MN = packageEntity.MN
+						};
+						TriggerRecievePacket(ServerIdentity, packageEntity2);
+						return;
+					}
+					packageEntity2 = new PackageEntity
+					{
+						Datagram = ProtocolTool.Notice("1", mN, packageEntity.QN),
+						MN = packageEntity.MN
+					};
+					TriggerRecievePacket(ServerIdentity, packageEntity2);
+				}
+			}
+		}
+
+		public event PacketEvent RecievePacket;
+
+		public event OriginalPackagesCatchEvent OriginalPackagesCatch;
+
+		public void RegistLink(string identity, Socket socket)
+		{
+			_SocketDict.AddOrUpdate(identity, socket, delegate(string key, Socket link)
+			{
+				if (link.Handle != socket.Handle)
+				{
+					link = socket;
+				}
+				return link;
+			});
+		}
+
+		public Socket FindLink(string identity)
+		{
+			Socket value;
+			_SocketDict.TryGetValue(identity, out value);
+			return value;
+		}
+
+		public void RemoveLink(string identity)
+		{
+			Socket value;
+			_SocketDict.TryRemove(identity, out value);
+		}
+
+		protected void TriggerRecievePacket(string serverIdentity, PackageEntity packageEntity)
+		{
+			PacketEvent recievePacket = RecievePacket;
+			if (recievePacket != null)
+			{
+				Delegate[] invocationList = recievePacket.GetInvocationList();
+				foreach (Delegate @delegate in invocationList)
+				{
+					PacketEvent packetEvent = (PacketEvent)@delegate;
+					packetEvent.BeginInvoke(serverIdentity, packageEntity, null, null);
+				}
+			}
+		}
+
+		protected void TriggerOriginalPackagesCatch(string serverIdentity, string identity, string packageType, StringBuffer _OriginalPackages)
+		{
+			OriginalPackagesCatchEvent originalPackagesCatch = OriginalPackagesCatch;
+			if (originalPackagesCatch != null)
+			{
+				Delegate[] invocationList = originalPackagesCatch.GetInvocationList();
+				foreach (Delegate @delegate in invocationList)
+				{
+					OriginalPackagesCatchEvent originalPackagesCatchEvent = (OriginalPackagesCatchEvent)@delegate;
+					originalPackagesCatchEvent.BeginInvoke(serverIdentity, identity, packageType, _OriginalPackages, null, null);
+				}
+			}
+		}
+	}
+}
