@@ -68,7 +68,7 @@ namespace Quavolix.Communicate.Common.Buffer
                 // length 8, appending 3 adds nothing.
                 if (_Length + length <= _Capacity)
                 {
-                    Buffer.BlockCopy(value, startIndex, _Data, _Length, length);
+                    System.Buffer.BlockCopy(value, startIndex, _Data, _Length, length);
                     _Length += length;
                 }
             }
@@ -126,8 +126,8 @@ namespace Quavolix.Communicate.Common.Buffer
                 // capacity 10, start 2, length 3 moves 5 bytes from 5 to 2, then zeroes 7..9.
                 int writeLength = _Capacity - startIndex - length;
                 int destIndex = _Capacity - length;
-                Buffer.BlockCopy(_Data, srcIndex, _Data, startIndex, writeLength);
-                Buffer.BlockCopy(_DataTemp, destIndex, _Data, destIndex, length);
+                System.Buffer.BlockCopy(_Data, srcIndex, _Data, startIndex, writeLength);
+                System.Buffer.BlockCopy(_DataTemp, destIndex, _Data, destIndex, length);
 
                 _Length -= length;
                 // Length may go below zero when the removed range reaches past the data, so it is
@@ -151,7 +151,7 @@ namespace Quavolix.Communicate.Common.Buffer
                     return;
                 }
                 int length = _Capacity - startIndex;
-                Buffer.BlockCopy(_DataTemp, startIndex, _Data, startIndex, length);
+                System.Buffer.BlockCopy(_DataTemp, startIndex, _Data, startIndex, length);
                 _Length = startIndex;
             }
         }
@@ -165,7 +165,7 @@ namespace Quavolix.Communicate.Common.Buffer
             {
                 // Only the used prefix is zeroed, which is enough because bytes past Length are
                 // kept at zero by Remove.
-                Buffer.BlockCopy(_DataTemp, 0, _Data, 0, _Length);
+                System.Buffer.BlockCopy(_DataTemp, 0, _Data, 0, _Length);
                 _Length = 0;
             }
         }

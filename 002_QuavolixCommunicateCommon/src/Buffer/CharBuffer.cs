@@ -61,7 +61,7 @@ namespace Quavolix.Communicate.Common.Buffer
                 {
                     // With capacity 10 and Length 4, appending 3 chars copies 6 bytes to byte
                     // offset 8.
-                    Buffer.BlockCopy(value, startIndex * sizeof(char), _Data, _Length * sizeof(char), length * sizeof(char));
+                    System.Buffer.BlockCopy(value, startIndex * sizeof(char), _Data, _Length * sizeof(char), length * sizeof(char));
                     _Length += length;
                 }
             }
@@ -110,8 +110,8 @@ namespace Quavolix.Communicate.Common.Buffer
                 // The last length slots are refilled from the zeroed copy so no stale chars remain
                 // after the shift.
                 int destIndex = _Capacity - length;
-                Buffer.BlockCopy(_Data, srcIndex * sizeof(char), _Data, startIndex * sizeof(char), writeLength * sizeof(char));
-                Buffer.BlockCopy(_DataTemp, destIndex * sizeof(char), _Data, destIndex * sizeof(char), length * sizeof(char));
+                System.Buffer.BlockCopy(_Data, srcIndex * sizeof(char), _Data, startIndex * sizeof(char), writeLength * sizeof(char));
+                System.Buffer.BlockCopy(_DataTemp, destIndex * sizeof(char), _Data, destIndex * sizeof(char), length * sizeof(char));
 
                 _Length -= length;
                 // Removing past the stored data can make Length negative, so it is clamped to
@@ -135,7 +135,7 @@ namespace Quavolix.Communicate.Common.Buffer
                     return;
                 }
                 int length = _Capacity - startIndex;
-                Buffer.BlockCopy(_DataTemp, startIndex * sizeof(char), _Data, startIndex * sizeof(char), length * sizeof(char));
+                System.Buffer.BlockCopy(_DataTemp, startIndex * sizeof(char), _Data, startIndex * sizeof(char), length * sizeof(char));
                 _Length = startIndex;
             }
         }

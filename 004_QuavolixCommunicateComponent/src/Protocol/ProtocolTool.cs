@@ -1,6 +1,5 @@
 using Quavolix.Communicate.Common.Buffer;
 using Quavolix.Communicate.Component.DGI;
-using Quavolix.Communicate.Component.Extend;
 using Quavolix.Communicate.Component.Log;
 using Quavolix.Communicate.Component.Session;
 using Quavolix.Communicate.Config;

@@ -5,7 +5,6 @@ using Quavolix.Communicate.Core.Package;
 using Quavolix.Communicate.Component.Log;
 using Quavolix.Communicate.Component.Server;
 using Quavolix.Communicate.Config;
-using Quavolix.Communicate.Config.Model;
 using Quavolix.Communicate.Core.Session;
 
 

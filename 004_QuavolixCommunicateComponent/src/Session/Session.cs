@@ -10,8 +10,6 @@ using Quavolix.Communicate.Core.Data;
 using Quavolix.Communicate.Config;
 using Quavolix.Communicate.Config.Entity;
 using Quavolix.Communicate.Common.Collections;
-using Quavolix.Communicate.Common.Extensions;
-using Quavolix.Communicate.Core.Protocol;
 
 namespace Quavolix.Communicate.Component.Session
 {
