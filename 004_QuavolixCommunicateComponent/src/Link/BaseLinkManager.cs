@@ -96,6 +96,11 @@ namespace Quavolix.Communicate.Component.Link
 				}
 				else if (packageEntity.Datagram.Contains("PolId=,") || packageEntity.Datagram.Contains("PolId=;") || packageEntity.Datagram.Contains("PolId=&"))
 				{
+					TriggerRecievePacket(ServerIdentity, new PackageEntity
+					{
+						Datagram = ProtocolTool.Notice(ProtocolTool.Notice_LossPoll, mN, packageEntity.QN),
+						MN = packageEntity.MN
+					});
 					packageEntity2 = new PackageEntity
 					{
 						Datagram = ProtocolTool.NoticeLossPoll(packageEntity.MN, packageEntity.QN),
