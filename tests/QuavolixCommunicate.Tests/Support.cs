@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -7,6 +8,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using Quavolix.Communicate.Component.Protocol;
+using Quavolix.Communicate.Component.Redis;
 using Quavolix.Communicate.Component.Server;
 using Quavolix.Communicate.Config;
 using Xunit;
@@ -20,12 +22,28 @@ namespace Quavolix.Communicate.Tests
     {
         public static DateTime StartedAt;
 
+        /// <summary>The MN that TransmitFile.dat gives its own forwarding target, 127.0.0.3:19222.</summary>
+        public static readonly string ListedMn = Packets.NewMn("TFL");
+
         public ServerFixture()
         {
-            if (Directory.Exists(Packets.Base + "Log"))
+            // A clean run: no logs, forwarding files or Redis entries of earlier runs.
+            foreach (string folder in new[] { Packets.Base + "Log", Packets.Base + "Redis", Packets.Base + ConfigManager.GetTransmitConfig().CachePath })
             {
-                Directory.Delete(Packets.Base + "Log", true);
+                if (Directory.Exists(folder))
+                {
+                    Directory.Delete(folder, true);
+                }
             }
+            foreach (int db in new[] { 1, 2, 6 })
+            {
+                string[] keys = CSRedisHelper.Instance(db).Keys("*");
+                if (keys.Length > 0)
+                {
+                    CSRedisHelper.Instance(db).Del(keys);
+                }
+            }
+            File.WriteAllText(Path.Combine(Packets.Base, "TransmitFile.dat"), string.Format("{0},127.0.0.3,19222,{1:yyyy-MM-dd HH:mm:ss},{2:yyyy-MM-dd HH:mm:ss}\r\n", ListedMn, DateTime.Now.AddHours(-1), DateTime.Now.AddDays(1)));
             StartedAt = DateTime.Now;
             CommunicateServer.Instance.Start();
         }
@@ -43,6 +61,12 @@ namespace Quavolix.Communicate.Tests
 
     public static class Wait
     {
+        /// <summary>The first frame holding every text, or null after the given seconds.</summary>
+        public static string ForFrame(Func<IEnumerable<string>> frames, int seconds, params string[] texts)
+        {
+            return For(() => frames().FirstOrDefault(f => texts.All(f.Contains)), seconds);
+        }
+
         /// <summary>Polls probe until it returns a non-null value or the time is up; returns the last value.</summary>
         public static T For<T>(Func<T> probe, int seconds) where T : class
         {
@@ -143,7 +167,7 @@ namespace Quavolix.Communicate.Tests
         /// <summary>The first received frame holding every text, or null after the given seconds.</summary>
         public string WaitFor(int seconds, params string[] texts)
         {
-            return Wait.For(() => Frames.FirstOrDefault(f => texts.All(f.Contains)), seconds);
+            return Wait.ForFrame(() => Frames, seconds, texts);
         }
 
         private void Read()
@@ -168,6 +192,75 @@ namespace Quavolix.Communicate.Tests
         public void Dispose()
         {
             _Socket.Close();
+        }
+    }
+
+    /// <summary>
+    /// A forwarding target: accepts the server's links on one address and keeps the frames they bring.
+    /// One per address for the whole run, since the forwarders keep their links open.
+    /// </summary>
+    public sealed class Target
+    {
+        private static readonly ConcurrentDictionary<string, Target> _Targets = new ConcurrentDictionary<string, Target>();
+        private readonly TcpListener _Listener;
+        private readonly List<Peer> _Links = new List<Peer>();
+
+        public static Target At(string ip, int port)
+        {
+            return _Targets.GetOrAdd(ip + ":" + port, key => new Target(ip, port));
+        }
+
+        private Target(string ip, int port)
+        {
+            _Listener = new TcpListener(IPAddress.Parse(ip), port);
+            _Listener.Start();
+            new Thread(Accept) { IsBackground = true }.Start();
+        }
+
+        public List<string> Frames
+        {
+            get
+            {
+                lock (_Links)
+                {
+                    return _Links.SelectMany(l => l.Frames).ToList();
+                }
+            }
+        }
+
+        public string WaitFor(int seconds, params string[] texts)
+        {
+            return Wait.ForFrame(() => Frames, seconds, texts);
+        }
+
+        /// <summary>Answers on every link, as the target's reply reaches whichever forwarder sent the packet.</summary>
+        public void Answer(string data)
+        {
+            lock (_Links)
+            {
+                foreach (Peer link in _Links)
+                {
+                    try
+                    {
+                        link.Send(data);
+                    }
+                    catch (SocketException)
+                    {
+                    }
+                }
+            }
+        }
+
+        private void Accept()
+        {
+            while (true)
+            {
+                Socket socket = _Listener.AcceptSocket();
+                lock (_Links)
+                {
+                    _Links.Add(new Peer(socket));
+                }
+            }
         }
     }
 }

@@ -80,7 +80,17 @@ namespace Quavolix.Communicate.Component.Redis
                 // Each database-6 key is an "ip-port" name with its own scan thread. A key is
                 // added to MNThread only once and never removed, so at most one thread is started
                 // per key for the life of the process.
-                string[] keys = redis_WaitDB6.Keys("*");
+                string[] keys;
+                try
+                {
+                    keys = redis_WaitDB6.Keys("*");
+                }
+                catch (Exception ex)
+                {
+                    ExceptionLogger.Write("取Redis转发键失败redis_WaitDB:" + ex.ToString());
+                    Thread.Sleep(30000);
+                    continue;
+                }
                 foreach (var item in keys)
                 {
                     ThreadStart threadStart = null; 
@@ -90,7 +100,7 @@ namespace Quavolix.Communicate.Component.Redis
                         {
                             MNThread.Add(item); 
                             if (threadStart == null) threadStart = () => { ScanRedisAndTransmit(item); }; 
-                            var thread = new Thread(threadStart);
+                            var thread = new Thread(threadStart) { IsBackground = true };
                             thread.Start();
                         }
                     }
@@ -112,7 +122,16 @@ namespace Quavolix.Communicate.Component.Redis
                 Thread.Sleep(1000);
                 // Every thread walks all the keys in database 1 each second and sends only the
                 // entries whose ip:port, with ':' changed to '-', matches its own ipport.
-                var iplist = redis_WaitResDB.Keys("*");//存储所有的命令键
+                string[] iplist;
+                try
+                {
+                    iplist = redis_WaitResDB.Keys("*");//存储所有的命令键
+                }
+                catch (Exception ex)
+                {
+                    ExceptionLogger.Write("取Redis发送失败redis_IsSendDB:" + ex.ToString());
+                    continue;
+                }
                 foreach (var keyitem in iplist)
                 {
                     try

@@ -113,13 +113,13 @@ namespace Quavolix.Communicate.Component.Redis
                     try
                     {
                         ThreadStart threadStart = null;
-                        string fileName = NextFolder.ToString();
+                        string fileName = NextFolder.Name;
                         // A folder created after startup is picked up on the next 30-second scan.
                         if (!MNThread.Contains(fileName))
                         {
                             MNThread.Add(fileName);
                             if (threadStart == null) threadStart = () => this.ScanRedisAndTransmit(logFile, fileName);
-                            Thread thread = new Thread(threadStart);
+                            Thread thread = new Thread(threadStart) { IsBackground = true };
                             thread.Start();
                         }
                     }

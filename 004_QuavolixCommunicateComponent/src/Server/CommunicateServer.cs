@@ -43,6 +43,8 @@ namespace Quavolix.Communicate.Component.Server
 
         private DataManager dm;//存储 data对象队列
         private TransmitManger tm;//转发
+        private TransmitFromRedis tfr;//Redis转发
+        private TransmitFromRedisText tfrt;//文件转发
 
         private CommunicateServer()
         {
@@ -98,6 +100,8 @@ namespace Quavolix.Communicate.Component.Server
             sm = new SessionManager();
             dm = new DataManager();
             tm = new TransmitManger();
+            tfr = new TransmitFromRedis();
+            tfrt = new TransmitFromRedisText();
             #endregion
 
             #region 服务绑定链路管理
@@ -202,6 +206,14 @@ namespace Quavolix.Communicate.Component.Server
 
                 #endregion
 
+                #region 启动转发
+
+                new System.Threading.Thread(tfr.StartScan) { IsBackground = true }.Start();
+                new System.Threading.Thread(tfr.RedisDelete) { IsBackground = true }.Start();
+                new System.Threading.Thread(tfrt.StartScan) { IsBackground = true }.Start();
+
+                #endregion
+
             }
             catch (System.Exception ex)
             {
@@ -254,6 +266,8 @@ namespace Quavolix.Communicate.Component.Server
 
                 #region 停止转发
                 tm.Dispose();
+                tfr.Dispose();
+                tfrt.Dispose();
                 #endregion 
             }
             catch (System.Exception ex)

@@ -175,13 +175,13 @@ namespace Quavolix.Communicate.Component.Transmit
                         string guid = Guid.NewGuid().ToString();
                         string BuIP = masterIp[0];
                         int port = int.Parse(masterIp[1]);
-                        // strpackage is reassigned, so once the BuIP target is reached, later
-                        // targets in the list also receive the replaced QN.
+                        // Only the BuIP target gets the fresh QN; the other targets keep the packet's own.
+                        string package = strpackage;
                         if (BuIP == this.BuIP)
                         {
-                            strpackage = ReplaceQN(strpackage, guid);
+                            package = ReplaceQN(strpackage, guid);
                         }
-                        string key_value = BuIP + ":" + port.ToString() + ">" + MN + ">" + PackageTool.PackDatagramOfPacket(strpackage);
+                        string key_value = BuIP + ":" + port.ToString() + ">" + MN + ">" + PackageTool.PackDatagramOfPacket(package);
                         try
                         {
                             // One hash per target named "ip-port", field = guid, value =
