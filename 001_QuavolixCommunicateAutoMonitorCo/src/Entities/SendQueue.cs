@@ -49,7 +49,7 @@ namespace Quavolix.Communicate.AutoMonitorControl.Entities
         /// <summary>
         /// 定时器
         /// </summary>
-        private static Timer _Calculagraph = null;
+        private Timer _Calculagraph = null;
         /// <summary>
         /// 处理队列
         /// </summary>
@@ -172,14 +172,11 @@ namespace Quavolix.Communicate.AutoMonitorControl.Entities
             // Splits the received bytes into complete packets; strBuff receives the leftover text
             // and is not kept between calls.
             StringBuffer pacetList = PackageTool.GetPacketsFromDatagram(bonBuff, out strBuff);
-            for (int i = 0; i < pacetList.Count; i++)
+            // Entries come in pairs, the data then its frame; each reply is handled once, from its data.
+            for (int i = 0; i < pacetList.Count; i += 2)
             {
                 ISession cvtSession = ProtocolTool.ParsSessionFromPacket(pacetList[i]);
-                //分情况处理
-                if (pacetList[i].StartsWith("##"))//如果是公共包，处理之
-                {
-                    AutoMonitorControlBizlogic.DealPackage(cvtSession);
-                }
+                AutoMonitorControlBizlogic.DealPackage(cvtSession);
                 // A 9011 reply with QnRtn "1" keeps the command at the head so the next 9012 or
                 // 9013 reply can end it.
                 if (cvtSession.CN == "9011" && cvtSession.QnRtn == "1")
