@@ -112,8 +112,17 @@ namespace Quavolix.Communicate.Tests
                 return null;
             }
             return Directory.GetFiles(folder, pattern, SearchOption.AllDirectories)
-                .SelectMany(f => File.ReadAllLines(f, Encoding.GetEncoding("GBK")))
+                .SelectMany(ReadLines)
                 .FirstOrDefault(l => l.Contains(text));
+        }
+
+        /// <summary>Reads a file the server may be writing at the same moment.</summary>
+        private static string[] ReadLines(string file)
+        {
+            using (StreamReader reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite), Encoding.GetEncoding("GBK")))
+            {
+                return reader.ReadToEnd().Split(new[] { "\r\n", "\n" }, StringSplitOptions.None);
+            }
         }
     }
 
