@@ -78,8 +78,8 @@ namespace Quavolix.Communicate.Tests
                 // No PW in the request: the device's own, from its registration, fills {PW}.
                 client.Send("QN=" + qn + ";ST=32;CN=1011;MN=" + mn + ";Flag=5;CP=&&PolId=a21026&&");
 
-                Assert.Equal("QN=" + qn + ";ST=32;CN=1011;PW=123456;MN=" + mn + ";Flag=5;CP=&&PolId=a21026&&",
-                    Strip(device.WaitFor(10, "QN=" + qn)));
+                Assert.Equal(PackageTool.PackDatagramOfPacket("QN=" + qn + ";ST=32;CN=1011;PW=123456;MN=" + mn + ";Flag=5;CP=&&PolId=a21026&&"),
+                    device.WaitFor(10, "QN=" + qn) + "\r\n");
 
                 device.Send("QN=" + qn + ";ST=91;CN=9011;PW=123456;MN=" + mn + ";Flag=4;CP=&&QnRtn=1&&");
                 Assert.NotNull(client.WaitFor(10, "QN=" + qn, "CN=9011", "QnRtn=1&&"));
@@ -157,11 +157,6 @@ namespace Quavolix.Communicate.Tests
                 device.Send("QN=" + qn + ";ST=22;CN=4999;PW=123456;MN=" + Packets.NewMn("LOG") + ";Flag=4;CP=&&&&");
                 Assert.NotNull(Wait.For(() => Packets.FindLine(folder, "QN=" + qn, "ExceptionLogger??????????.log"), 8));
             }
-        }
-
-        private static string Strip(string frame)
-        {
-            return frame == null ? null : frame.Substring(6, frame.Length - 10);
         }
     }
 }
