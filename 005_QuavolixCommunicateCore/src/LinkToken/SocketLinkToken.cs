@@ -125,10 +125,10 @@ namespace Quavolix.Communicate.Core.LinkToken
             // silently.
             try
             {
-                // Disconnect runs before Shutdown; if it throws, the remaining steps, including
-                // clearing the buffer and time, are skipped.
-                this.ConnectSocket.Disconnect(false);
+                // Shutdown runs before Disconnect, which leaves the socket unconnected; if either
+                // throws, the remaining steps, including clearing the buffer and time, are skipped.
                 this.ConnectSocket.Shutdown(SocketShutdown.Both);
+                this.ConnectSocket.Disconnect(false);
                 this.ConnectSocket.Close();
                 this.ConnectSocket.Dispose();
                 this.ConnectSocket = null;

@@ -1,0 +1,49 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Quavolix.Communicate.Component.Server;
+using Xunit;
+
+namespace Quavolix.Communicate.Tests
+{
+    /// <summary>
+    /// The idle-link monitor that CommunicateServer starts for its Equip and Transmit servers.
+    /// </summary>
+    public class IdleLinkTests
+    {
+        [Fact]
+        public void IdleLinkIsClosedAndItsSlotServesTheNextLink()
+        {
+            const int port = 19230;
+            // DeadConnectMins 0: the next once-a-minute check drops any link; one slot only.
+            EquipServer server = new EquipServer(port, 1, 0);
+            ManualResetEventSlim received = new ManualResetEventSlim();
+            server.RecieveLink += link => received.Set();
+            server.Start();
+            server.StartSocketMonitor();
+            try
+            {
+                using (Socket idle = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+                {
+                    idle.Connect(IPAddress.Loopback, port);
+                    idle.ReceiveTimeout = 75000;
+
+                    Assert.Equal(0, idle.Receive(new byte[16]));
+                }
+                // The slot comes back when the link's pending receive ends, just after the close.
+                Assert.NotNull(Wait.For(() =>
+                {
+                    using (Peer device = new Peer(port))
+                    {
+                        device.Send(Packets.Data2011(Packets.NewMn("IDL"), Packets.NewQn(), 4));
+                        return received.Wait(1000) ? "received" : null;
+                    }
+                }, 10));
+            }
+            finally
+            {
+                server.Dispose();
+            }
+        }
+    }
+}
