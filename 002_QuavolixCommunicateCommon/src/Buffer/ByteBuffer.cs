@@ -194,7 +194,10 @@ namespace Quavolix.Communicate.Common.Buffer
         /// <returns></returns>
         public string GetString(int index, int count)
         {
-            return Encoding.UTF8.GetString(_Data, index, count);
+            lock (_SyncRoot)
+            {
+                return Encoding.UTF8.GetString(_Data, index, count);
+            }
         }
     }
 }

@@ -19,7 +19,10 @@ namespace Quavolix.Communicate.Common.Buffer
         public int Count { get; private set; }
         private string[] _Data = null;
         private object _SyncRoot = new object();
-
+        /// <summary>
+        /// 缓冲区自身的锁，写文件时持有它，入栈等待写完清空
+        /// </summary>
+        public object SyncRoot { get { return _SyncRoot; } }
 
         public StringBuffer(int capacity)
         {
@@ -58,6 +61,7 @@ namespace Quavolix.Communicate.Common.Buffer
         public int Push(StringBuffer data)
         {
             lock (_SyncRoot)
+            lock (data._SyncRoot)
             {
                 // Grows even when the sum is exactly equal to the capacity, and recurses until the
                 // incoming items fit with room to spare.
@@ -66,7 +70,7 @@ namespace Quavolix.Communicate.Common.Buffer
                     EnsureCapacity();
                     return Push(data);
                 }
-                // Reads the other buffer's array without taking its lock.
+                // Reads the other buffer's array under its lock, so its Count and array agree.
                 Array.Copy(data._Data, 0, _Data, Count, data.Count);
                 Count += data.Count;
 

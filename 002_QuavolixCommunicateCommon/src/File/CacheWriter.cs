@@ -20,14 +20,14 @@ namespace Quavolix.Communicate.Common.File
         {
             using (StreamWriter sw = new StreamWriter(strFileName, false, Encoding.GetEncoding("GBK")))
             {
-                // Locks the buffer object itself, which is not the buffer's internal lock, so a
-                // concurrent Push is not held off.
-                lock (data)
+                // Takes the buffer's own lock, so a concurrent Push waits until the written items
+                // are cleared.
+                lock (data.SyncRoot)
                 {
                     for (int i = 0; i < data.Count; i++)
                     {
-                        // Null items are skipped here, while the Append overloads call ToString on
-                        // them and throw.
+                        // Null items are skipped here, while the Append overloads write them as empty
+                        // lines.
                         if (data[i] != null)
                         {
                             sw.WriteLine(data[i].ToString());
@@ -132,13 +132,14 @@ namespace Quavolix.Communicate.Common.File
                 // When the directory cannot be created nothing is written, and the buffer is left
                 // untouched.
                 using (StreamWriter sw = new StreamWriter(String.Format(@"{0}\{1}", sPath, strFileName), true, Encoding.GetEncoding("GBK")))
+                lock (data.SyncRoot)
                 {
                     for (int i = 0; i < data.Count; i++)
                     {
-                        sw.WriteLine(data[i].ToString());
+                        sw.WriteLine(data[i]);
                     }
+                    data.Clear();
                 }
-                data.Clear();
             }
         }
         /// <summary>
@@ -150,11 +151,11 @@ namespace Quavolix.Communicate.Common.File
         {
             using (StreamWriter sw = new StreamWriter(strFileName, true, Encoding.GetEncoding("GBK")))
             {
-                lock (data)
+                lock (data.SyncRoot)
                 {
                     for (int i = 0; i < data.Count; i++)
                     {
-                        sw.WriteLine(data[i].ToString());
+                        sw.WriteLine(data[i]);
                     }
                     data.Clear();
                 }
