@@ -111,13 +111,13 @@ namespace Quavolix.Communicate.Config.Entity
                     // Drops the trailing comma left by the loop.
                     _DataFormat = _DataFormat.Remove(_DataFormat.Length - 1);
                 }
-                // DataFormatList is only set through this setter, so it stays null until
-                // DataFormat has been assigned.
+                // DataFormatList is only set through this setter; until DataFormat has been
+                // assigned it is empty.
                 DataFormatList = lists;
             }
         }
 
-        private List<string> _DataFormatList;
+        private List<string> _DataFormatList = new List<string>();
         /// <summary>
         /// 数据区分拆模板
         /// </summary>
@@ -135,7 +135,7 @@ namespace Quavolix.Communicate.Config.Entity
         public Dictionary<string, string> GetDataTemplate()
         {
             Dictionary<string, string> dict = new Dictionary<string, string>();
-            // Throws if DataFormat was never assigned, since DataFormatList is then null.
+            // Empty if DataFormat was never assigned.
             for (int lo = 0; lo < DataFormatList.Count; lo++)
             {
                 // A repeated name in DataFormat makes Add throw ArgumentException.
