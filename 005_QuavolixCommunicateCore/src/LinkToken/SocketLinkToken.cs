@@ -119,7 +119,7 @@ namespace Quavolix.Communicate.Core.LinkToken
         /// <summary>
         /// 释放资源
         /// </summary>
-        public void Dispose()
+        public virtual void Dispose()
         {
             // Any exception, including a null socket, is swallowed, so a second Dispose call fails
             // silently.
@@ -211,10 +211,10 @@ namespace Quavolix.Communicate.Core.LinkToken
         /// <summary>
         /// 释放资源
         /// </summary>
-        public new void Dispose()
+        public override void Dispose()
         {
-            // Declared with new, so it only runs when called through a SocketLink reference;
-            // through SocketLinkToken or IDisposable the base Dispose runs instead.
+            // Overrides the base Dispose, so it also runs when called through SocketLinkToken or
+            // IDisposable.
             try
             {
                 // Buffers are dropped before the socket is closed, so they are cleared even if
