@@ -43,10 +43,10 @@ namespace Quavolix.Communicate.AutoMonitorControl
             try
             {
                 #region INIT
-                // Both objects are recreated on every poll, so each call starts with an empty link
-                // dictionary.
-                _RctAdapter = new RmtCtrlCmdTskListAdapter();
-                _AmLM = new AutoMonitorControlLinkManger();               
+                // Both objects are created on the first poll and kept, so queues still waiting for
+                // replies keep their link manager.
+                _RctAdapter = _RctAdapter ?? new RmtCtrlCmdTskListAdapter();
+                _AmLM = _AmLM ?? new AutoMonitorControlLinkManger();
                 #endregion 
                 #region Send
 
@@ -60,13 +60,18 @@ namespace Quavolix.Communicate.AutoMonitorControl
                         // DealPackage rebuilds the same key from the reply's MN and QN, so both
                         // sides must concatenate in this order.
                         string key = entity.Mn + entity.Cmd_QN;
-                        if (RmtDic.ContainsKey(key))
+                        // Replies read the dictionary on receive threads, so it is only used under
+                        // its lock.
+                        lock (RmtDic)
                         {
-                            // An already-tracked command is skipped without a database update, so
-                            // its row stays pending and is fetched again on each poll.
-                            continue;
+                            if (RmtDic.ContainsKey(key))
+                            {
+                                // An already-tracked command is skipped without a database update, so
+                                // its row stays pending and is fetched again on each poll.
+                                continue;
+                            }
+                            RmtDic.Add(key,entity);
                         }
-                        RmtDic.Add(key,entity);
                         CreatAndSendPackage(entity, session);
                         entity.Updated_time = DateTime.Now;
                         // Status 4 marks a sent command awaiting reply; DealPackage later sets it
@@ -101,9 +106,12 @@ namespace Quavolix.Communicate.AutoMonitorControl
         public static void DealPackage(ISession session)
         {
             RmtCtrlCmdTskListEntity rcEntity;
-            if (!RmtDic.TryGetValue(session.MN + session.QN, out rcEntity))
+            lock (RmtDic)
             {
-                return;
+                if (!RmtDic.TryGetValue(session.MN + session.QN, out rcEntity))
+                {
+                    return;
+                }
             }
             string resultText;
             if (!string.IsNullOrEmpty(session.QnRtn)

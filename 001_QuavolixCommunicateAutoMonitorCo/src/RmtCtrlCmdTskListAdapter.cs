@@ -63,8 +63,9 @@ namespace Quavolix.Communicate.AutoMonitorControl
                 result = cmd.ExecuteNonQuery();
              
             }
-            catch (Exception)
-            {   
+            catch (Exception ex)
+            {
+                ExceptionLogger.Write("任务状态更新失败：" + ex.Message);
             }
             finally
             {

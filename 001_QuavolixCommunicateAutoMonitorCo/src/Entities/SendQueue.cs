@@ -42,9 +42,13 @@ namespace Quavolix.Communicate.AutoMonitorControl.Entities
         /// </summary>
         private static int TimeOut = int.Parse(ConfigurationManager.AppSettings["TimeOut"]);
         /// <summary>
-        /// Static, so every queue's receive callback writes into the same 8192-byte buffer.
+        /// One per queue, so each link's receive callback writes into its own 8192-byte buffer.
         /// </summary>
-        private static byte[] buffer = new byte[8192];
+        private byte[] buffer = new byte[8192];
+        /// <summary>
+        /// 收包缓存，未收完整的包留待下次收包拼接
+        /// </summary>
+        private ByteBuffer bonBuff = new ByteBuffer(8192);
 
         /// <summary>
         /// 定时器
@@ -122,6 +126,7 @@ namespace Quavolix.Communicate.AutoMonitorControl.Entities
             }
             catch (Exception)
             {
+                slt.ConnectSocket.Close();
                 throw;
             }
         }
@@ -167,10 +172,9 @@ namespace Quavolix.Communicate.AutoMonitorControl.Entities
         private void OnRecievePackage(byte[] package)
         {
             StringBuffer strBuff;
-            ByteBuffer bonBuff = new ByteBuffer(8192);
             bonBuff.Append(package, 0, package.Length);
-            // Splits the received bytes into complete packets; strBuff receives the leftover text
-            // and is not kept between calls.
+            // Splits the received bytes into complete packets; a packet cut between two reads stays
+            // in bonBuff until the next read completes it.
             StringBuffer pacetList = PackageTool.GetPacketsFromDatagram(bonBuff, out strBuff);
             // Entries come in pairs, the data then its frame; each reply is handled once, from its data.
             for (int i = 0; i < pacetList.Count; i += 2)
@@ -187,12 +191,15 @@ namespace Quavolix.Communicate.AutoMonitorControl.Entities
                 {
                     try
                     {
-                        ProcessPackage firstpacketinqueue = ProcessQueue.Peek();//从缓存中获取此条数据
-                        // Only the head can be removed; a reply matching a later QN leaves the
-                        // queue unchanged.
-                        if (firstpacketinqueue.session.QN == cvtSession.QN)//只能peek和dequeue
+                        lock (ProcessQueue)
                         {
-                            ProcessQueue.Dequeue();
+                            ProcessPackage firstpacketinqueue = ProcessQueue.Peek();//从缓存中获取此条数据
+                            // Only the head can be removed; a reply matching a later QN leaves the
+                            // queue unchanged.
+                            if (firstpacketinqueue.session.QN == cvtSession.QN)//只能peek和dequeue
+                            {
+                                ProcessQueue.Dequeue();
+                            }
                         }
                     }
                     catch (Exception)
@@ -207,52 +214,57 @@ namespace Quavolix.Communicate.AutoMonitorControl.Entities
         /// <param name="state"></param>
         private void DoSend(object state)
         {
-            // Stops the timer while the body runs so ticks do not overlap.
-            _Calculagraph.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
-            if (ProcessQueue.Count > 0)
+            // Replies, PushQueue and the timer all reach the queue, so a pass runs under its lock.
+            lock (ProcessQueue)
             {
-                ProcessPackage processPackage = ProcessQueue.Peek();//不需要DeQueue队列，等待远程机器响应后由下层对象移除
-                if (!processPackage.IsSend)
-                {                   
-                    slt.Send(PackageTool.PackDatagramOfPacket(processPackage.session.DatagramCurrent));
-                    //标记已发送
-                    processPackage.IsSend = true;
-                    processPackage.LastSendTime = DateTime.Now;
-                }
-                else
+                // Stops the timer while the body runs so ticks do not overlap.
+                _Calculagraph.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
+                if (ProcessQueue.Count > 0)
                 {
-                    //超时时间判断，如果超时，将次包标记成错误包，移出队列
-                    if ((DateTime.Now - processPackage.LastSendTime).TotalSeconds > TimeOut)
+                    ProcessPackage processPackage = ProcessQueue.Peek();//不需要DeQueue队列，等待远程机器响应后由下层对象移除
+                    if (!processPackage.IsSend)
+                    {                   
+                        slt.Send(PackageTool.PackDatagramOfPacket(processPackage.session.DatagramCurrent));
+                        //标记已发送
+                        processPackage.IsSend = true;
+                        processPackage.LastSendTime = DateTime.Now;
+                    }
+                    else
                     {
-                        // Code 9999 goes into QnRtn if no request reply came, else into ExeRtn,
-                        // and is looked up in ResultConfig like a real reply code.
-                        if (processPackage.session.QnRtn == string.Empty)
+                        //超时时间判断，如果超时，将次包标记成错误包，移出队列
+                        if ((DateTime.Now - processPackage.LastSendTime).TotalSeconds > TimeOut)
                         {
-                            processPackage.session.QnRtn = "9999";
+                            // Code 9999 goes into QnRtn if no request reply came, else into ExeRtn,
+                            // and is looked up in ResultConfig like a real reply code.
+                            if (processPackage.session.QnRtn == string.Empty)
+                            {
+                                processPackage.session.QnRtn = "9999";
+                            }
+                            else
+                            {
+                                processPackage.session.ExeRtn = "9999";
+                            }
+                            //链路管理,处理数据库
+                            AutoMonitorControlBizlogic.DealPackage(processPackage.session);
+                            try
+                            {
+                                //移出队列
+                                ProcessQueue.Dequeue();
+                            }
+                            catch (Exception) { }
                         }
-                        else
-                        {
-                            processPackage.session.ExeRtn = "9999";
-                        }
-                        //链路管理,处理数据库
-                        AutoMonitorControlBizlogic.DealPackage(processPackage.session);
-                        try
-                        {
-                            //移出队列
-                            ProcessQueue.Dequeue();
-                        }
-                        catch (Exception) { }
                     }
                 }
+                else//空队列就触发结束队列事件
+                {
+                    // An empty queue raises the finish event, which makes the link manager dispose
+                    // this queue, so the timer is not re-armed.
+                    TriggerFinshSendQueueEvent();
+                    return;
+                }
+                // Re-arms the timer with TimeOut seconds, e.g. a setting of 30 gives 30000 ms.
+                _Calculagraph.Change(TimeOut * 1000, TimeOut * 1000);
             }
-            else//空队列就触发结束队列事件
-            {
-                // An empty queue raises the finish event, which makes the link manager drop this
-                // queue.
-                TriggerFinshSendQueueEvent();
-            }
-            // Re-arms the timer with TimeOut seconds, e.g. a setting of 30 gives 30000 ms.
-            _Calculagraph.Change(TimeOut * 1000, TimeOut * 1000);
         }
 
         /// <summary>
@@ -262,7 +274,10 @@ namespace Quavolix.Communicate.AutoMonitorControl.Entities
         public void PushQueue(ISession s)
         {
             string sendPacket = PackageTool.PackDatagramOfPacket(s.DatagramCurrent);
-            ProcessQueue.Enqueue(new ProcessPackage(s));
+            lock (ProcessQueue)
+            {
+                ProcessQueue.Enqueue(new ProcessPackage(s));
+            }
             // Runs a send pass at once instead of waiting for the timer.
             DoSend(null);
         }
@@ -288,11 +303,16 @@ namespace Quavolix.Communicate.AutoMonitorControl.Entities
         /// </summary>
         public void Dispose()
         {
-            // Detaches finish handlers only; the socket stays open.
+            // Detaches finish handlers, then closes the timer and the link.
             foreach (FinshSendQueue func in FinshSendQueueEvent.GetInvocationList())
             {
                 this.FinshSendQueueEvent -= func;
             }
+            lock (ProcessQueue)
+            {
+                _Calculagraph.Dispose();
+            }
+            slt.Dispose();
         }
 
         #endregion

@@ -39,18 +39,23 @@ namespace Quavolix.Communicate.AutoMonitorControl.LinkManger
             {
                 //创建链路key，将MN、IP地址和端口作为关键字
                 string queueKey = string.Format("{0}{1}:{2}", session.MN, entity.Ip, entity.Port.ToString());
-                if (!sendQueueDic.ContainsKey(queueKey))
+                // Finished queues are removed on another thread, so the dictionary is only used
+                // under its lock.
+                lock (sendQueueDic)
                 {
-                    //新建链路
-                    SendQueue squeue = new SendQueue(session.MN, System.Net.IPAddress.Parse(entity.Ip), entity.Port);
-                    //为新链路，添加链路事件
-                    squeue.FinshSendQueueEvent += OnFinshSendQueue;
-                    sendQueueDic.Add(queueKey, squeue);
+                    if (!sendQueueDic.ContainsKey(queueKey))
+                    {
+                        //新建链路
+                        SendQueue squeue = new SendQueue(session.MN, System.Net.IPAddress.Parse(entity.Ip), entity.Port);
+                        //为新链路，添加链路事件
+                        squeue.FinshSendQueueEvent += OnFinshSendQueue;
+                        sendQueueDic.Add(queueKey, squeue);
+                    }
+                    // The queue sends DatagramCurrent, so the raw command text is assigned before
+                    // queuing.
+                    session.DatagramCurrent = entity.Cmd_text;
+                    sendQueueDic[queueKey].PushQueue(session);
                 }
-                // The queue sends DatagramCurrent, so the raw command text is assigned before
-                // queuing.
-                session.DatagramCurrent = entity.Cmd_text;
-                sendQueueDic[queueKey].PushQueue(session);
             }
             catch (Exception ex)
             {
@@ -65,10 +70,13 @@ namespace Quavolix.Communicate.AutoMonitorControl.LinkManger
         /// <param name="SendQueuekey"></param>
         void OnFinshSendQueue(string SendQueuekey)
         {
-            if (sendQueueDic.ContainsKey(SendQueuekey))
+            lock (sendQueueDic)
             {
-                sendQueueDic[SendQueuekey].Dispose();
-                sendQueueDic.Remove(SendQueuekey);
+                if (sendQueueDic.ContainsKey(SendQueuekey))
+                {
+                    sendQueueDic[SendQueuekey].Dispose();
+                    sendQueueDic.Remove(SendQueuekey);
+                }
             }
 
         }
