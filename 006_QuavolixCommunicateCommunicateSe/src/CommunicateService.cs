@@ -14,11 +14,12 @@ namespace Quavolix.Communicate.CommunicateServer
 
 		protected override void OnStart(string[] args)
 		{
-			// Failures are logged rather than rethrown, so the service keeps running.
+			// Failures are logged, then rethrown, so the service controller sees that the start failed.
 			try {
 				Component.Server.CommunicateServer.Instance.Start();
 			} catch (Exception ex) {
 				ExceptionLogger.Write(ex.ToString());
+				throw;
 			}
 		}
 

@@ -7,6 +7,7 @@ using Quavolix.Communicate.Core.LinkToken;
 using Quavolix.Communicate.Core.Package;
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Net.Sockets;
 using System.Text;
 
@@ -65,10 +66,12 @@ namespace Quavolix.Communicate.Component.Link
 		{
 			try
 			{
-				if (socketLink != null && socketLink.Identity != null && _SocketDict.ContainsKey(socketLink.Identity))
+				Socket value;
+				// The closed link's socket is already closed; a device that linked again meanwhile
+				// keeps its new, connected socket.
+				if (socketLink != null && socketLink.Identity != null && _SocketDict.TryGetValue(socketLink.Identity, out value) && !value.Connected)
 				{
-					Socket value;
-					_SocketDict.TryRemove(socketLink.Identity, out value);
+					((ICollection<KeyValuePair<string, Socket>>)_SocketDict).Remove(new KeyValuePair<string, Socket>(socketLink.Identity, value));
 				}
 			}
 			catch (Exception ex)

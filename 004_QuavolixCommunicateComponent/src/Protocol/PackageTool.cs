@@ -208,8 +208,8 @@ namespace Quavolix.Communicate.Component.Protocol
                         clearDatagram = datagram[i].ToString();
                         if (!(clearDatagram.Length > 0))
                         {
-                            // Stops at the first empty entry, skipping any that follow.
-                            break;
+                            // An empty entry is skipped; the scan goes on with the next one.
+                            continue;
                         }
                         headindex = 0;
                         tailindex = 0;
@@ -218,13 +218,13 @@ namespace Quavolix.Communicate.Component.Protocol
                         headindex = clearDatagram.IndexOf(Datagram.Head, headindex);
                         if (headindex < tailindex)
                         {
-                            // An entry with no head ends the whole scan, not just that entry.
-                            break;
+                            // An entry with no head is skipped, not the whole scan.
+                            continue;
                         }
                         tailindex = clearDatagram.IndexOf(Datagram.Tail, headindex);
                         if (tailindex < headindex)
                         {
-                            break;
+                            continue;
                         }
 
                         //获取包长度

@@ -289,8 +289,8 @@ namespace Quavolix.Communicate.Component.Protocol
                     
                     // The Flag value is built as the version bits followed by the FlagD bit and
                     // then the FlagA bit, read in base 2. For example, version 1 with FlagD=0 and
-                    // FlagA=1 gives "101", which is 5.
-                    int value = Convert.ToInt32(string.Format("{0}{1}{2}", dgi.Version.ToString(), session.FlagD?"1":"0", session.FlagA ? "1" : "0"), 2);
+                    // FlagA=1 gives "101", which is 5; version 2 gives "1001", which is 9.
+                    int value = Convert.ToInt32(string.Format("{0}{1}{2}", Convert.ToString(int.Parse(dgi.Version), 2), session.FlagD?"1":"0", session.FlagA ? "1" : "0"), 2);
                     tmpFormat = tmpFormat.Replace(string.Format("{{{0}}}", val), value.ToString());
                 }
                 else if (val == "PolId")

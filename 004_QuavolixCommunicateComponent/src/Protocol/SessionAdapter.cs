@@ -43,13 +43,12 @@ namespace Quavolix.Communicate.Component.Protocol
 
 
 
-            // A Notice is raised even with no configured command, and it is raised a second time
-            // if a command is also found.
+            // A Notice is raised once, even with no configured command.
             if (session.CN == "Notice")
             {
                 TriggerRecieveSession(session, String.Empty);
             }
-            if (session.Command != null)
+            else if (session.Command != null)
             {
                 TriggerRecieveSession(session, String.Empty);
             }
@@ -65,13 +64,13 @@ namespace Quavolix.Communicate.Component.Protocol
 
             try
             {
-                // On failure the content stays empty and an empty datagram is still sent to
-                // target.
                 content = ProtocolTool.PackPacketFromSession(session, target);
             }
             catch (Exception ex)
             {
+                // On failure nothing is sent to target.
                 ExceptionLogger.Write("组包失败：" + ex.ToString());
+                return;
             }
             PackageEntity packageEntity = new PackageEntity
             {

@@ -106,6 +106,8 @@ namespace Quavolix.Communicate.Component.Server
             catch (Exception ex)
             {
                 ExceptionLogger.Write(ex.ToString());
+                // The caller must know that nothing listens, e.g. when the port is in use.
+                throw;
             }
         }
 
@@ -196,9 +198,10 @@ namespace Quavolix.Communicate.Component.Server
             Socket acceptSocket = AsyncEventArgs.AcceptSocket;
             if (acceptSocket.Connected)
             {
+                SocketAsyncEventArgs readSocket = null;
                 try
                 {
-                    SocketAsyncEventArgs readSocket = SocketPool.Pop();
+                    readSocket = SocketPool.Pop();
                     // An empty pool means all MaxConnectNum slots are in use, so the new socket is
                     // closed instead of queued.
                     if (readSocket != null)
@@ -224,14 +227,17 @@ namespace Quavolix.Communicate.Component.Server
                 }
                 catch (SocketException ex)
                 {
-                    SocketLinkToken socketLink = AsyncEventArgs.UserToken as SocketLinkToken;
+                    // The accept args has no token; the accepted socket names the peer.
                     ExceptionLogger.Write(
-                        string.Format("Error when processing data received from {0}:\r\n{1}", socketLink.ConnectSocket.RemoteEndPoint,
+                        string.Format("Error when processing data received from {0}:\r\n{1}", acceptSocket.RemoteEndPoint,
                                       ex.ToString()));
+                    // A popped slot goes back to the pool, closing the accepted socket.
+                    if (readSocket != null) CloseReadSocket(readSocket);
                 }
                 catch (Exception ex)
                 {
                     ExceptionLogger.Write(string.Format("ProcessAccept错误信息{0},StackTrace={1},TargetSite={2}", ex.Message, ex.StackTrace, ex.TargetSite));
+                    if (readSocket != null) CloseReadSocket(readSocket);
                 }
             }
             // Runs on success, rejection and error alike, so one failed connection never ends the
@@ -250,19 +256,29 @@ namespace Quavolix.Communicate.Component.Server
                 socketLinkToken.DataBuffer.Append(AsyncEventArgs.Buffer, AsyncEventArgs.Offset, AsyncEventArgs.BytesTransferred);
 
                 Socket acceptSocket = socketLinkToken.ConnectSocket;
-                // The event is raised only when nothing more is waiting, so a packet split across
-                // reads is delivered as one accumulated buffer.
-                if (acceptSocket.Available == 0)
+                try
                 {
-                    TriggerRecieveLink(socketLinkToken);
-                }
+                    // The event is raised only when nothing more is waiting, so a packet split across
+                    // reads is delivered as one accumulated buffer.
+                    if (acceptSocket.Available == 0)
+                    {
+                        TriggerRecieveLink(socketLinkToken);
+                    }
 
-                // Posting the next receive after the event means handlers run before more data is
-                // appended.
-                bool willRaiseEvent = acceptSocket.ReceiveAsync(AsyncEventArgs);
-                if (!willRaiseEvent)
+                    // Posting the next receive after the event means handlers run before more data is
+                    // appended.
+                    bool willRaiseEvent = acceptSocket.ReceiveAsync(AsyncEventArgs);
+                    if (!willRaiseEvent)
+                    {
+                        ProcessReceive(AsyncEventArgs);
+                    }
+                }
+                catch (Exception ex)
                 {
-                    ProcessReceive(AsyncEventArgs);
+                    // The link was closed meanwhile (by a handler or the idle monitor): its slot
+                    // goes back to the pool.
+                    ExceptionLogger.Write(ex.Message);
+                    CloseReadSocket(AsyncEventArgs);
                 }
             }
             else
@@ -303,9 +319,9 @@ namespace Quavolix.Communicate.Component.Server
 
             TriggerCloseLink(socketLinkToken);
 
-            SocketPool.Push(readSocket);
-
             SocketPool.Remove(readSocket);
+
+            SocketPool.Push(readSocket);
         }
 
         #endregion

@@ -175,7 +175,7 @@ namespace Quavolix.Communicate.Component.Server
         public void Start()
         {
             // One try covers all three servers, so a failure in Equip leaves Client and Transmit
-            // unstarted, and the completion lines below are still written.
+            // unstarted; it is logged and passed to the caller, and no completion is reported.
             try
             {
                 #region 启动Equip服务
@@ -218,6 +218,7 @@ namespace Quavolix.Communicate.Component.Server
             catch (System.Exception ex)
             {
                 ExceptionLogger.Write(string.Format("服务启动失败{0}", ex.ToString()));
+                throw;
             }
             OperationLogger.Write("Server启动完成");
             ExceptionLogger.Write("异常日志启动成功");

@@ -95,10 +95,11 @@ namespace Quavolix.Communicate.Component.Session
         {
             // A Notice answers the action at the head of the queue for the session's own
             // SessionLecture. It sets the result that DoSessionActionQueue acts on at the next
-            // pass. The indexer throws if no queue exists for that lecture.
+            // pass. A lecture without a queue has nothing to answer.
             if (session != null && session.CN == "Notice")
             {
-                Queue<BaseAction> saQueue = this._ChannelAction[session.SessionLecture];
+                Queue<BaseAction> saQueue;
+                this._ChannelAction.TryGetValue(session.SessionLecture, out saQueue);
                 BaseAction action = null;
                 if (saQueue != null && saQueue.Count > 0)
                 {
@@ -240,21 +241,13 @@ namespace Quavolix.Communicate.Component.Session
                         if (!this._ChannelAction.ContainsKey("Equip"))
                         {
                             Queue<BaseAction> acQueue = new Queue<BaseAction>();
-                            // The update delegate replaces an existing queue with the new empty
-                            // one, so the ContainsKey check just before it is what keeps actions
-                            // already queued from being dropped.
-                            this._ChannelAction.AddOrUpdate("Equip", acQueue, (key, ActionQ) =>
-                            {
-                                if (ActionQ != acQueue)
-                                {
-                                    ActionQ = acQueue;
-                                }
-                                return ActionQ;
-                            });
+                            // TryAdd keeps a queue another thread added meanwhile, with the actions
+                            // already in it.
+                            this._ChannelAction.TryAdd("Equip", acQueue);
                         }
                         Queue<BaseAction> saQueue = this._ChannelAction["Equip"];
-                        // Enqueue and Dequeue take a lock on the queue itself, but Peek and Count
-                        // are read without it.
+                        // Enqueue, and the walk that peeks and dequeues, take a lock on the queue
+                        // itself.
                         lock (saQueue)
                         {
                             saQueue.Enqueue(action);
@@ -265,14 +258,7 @@ namespace Quavolix.Communicate.Component.Session
                         if (!this._ChannelAction.ContainsKey("Client"))
                         {
                             Queue<BaseAction> acQueue = new Queue<BaseAction>();
-                            this._ChannelAction.AddOrUpdate("Client", acQueue, (key, ActionQ) =>
-                            {
-                                if (ActionQ != acQueue)
-                                {
-                                    ActionQ = acQueue;
-                                }
-                                return ActionQ;
-                            });
+                            this._ChannelAction.TryAdd("Client", acQueue);
                         }
                         Queue<BaseAction> saQueue = this._ChannelAction["Client"];
                         lock (saQueue)
@@ -286,14 +272,7 @@ namespace Quavolix.Communicate.Component.Session
                     if (!this._ChannelAction.ContainsKey(action.ActionSession.SessionLecture))
                     {
                         Queue<BaseAction> acQueue = new Queue<BaseAction>();
-                        this._ChannelAction.AddOrUpdate(action.ActionSession.SessionLecture, acQueue, (key, ActionQ) =>
-                        {
-                            if (ActionQ != acQueue)
-                            {
-                                ActionQ = acQueue;
-                            }
-                            return ActionQ;
-                        });
+                        this._ChannelAction.TryAdd(action.ActionSession.SessionLecture, acQueue);
                     }
                     Queue<BaseAction> saQueue = this._ChannelAction[action.ActionSession.SessionLecture];
                     lock (saQueue)
@@ -313,15 +292,20 @@ namespace Quavolix.Communicate.Component.Session
             foreach (string key in this._ChannelAction.Keys)
             {
                 Queue<BaseAction> saQueue = this._ChannelAction[key];
-                this.DoSessionActionQueue(saQueue, key);
-                actionCount += saQueue.Count;//行为队列集合所有队列进行统计
+                // The timer and Interaction may walk at once; the queue's lock keeps the head from
+                // being sent or dequeued twice.
+                lock (saQueue)
+                {
+                    this.DoSessionActionQueue(saQueue, key);
+                    actionCount += saQueue.Count;//行为队列集合所有队列进行统计
+                }
             }
             // Finish when every queue is empty and one of three cases holds. Either the session is
-            // not multi-packet (FlagD false), or the last packet arrived more than Overtime
+            // not multi-packet (FlagD false or no PNUM), or the last packet arrived more than Overtime
             // seconds ago, or PNUMcount has reached PNUM. Otherwise the timer is re-armed.
             // Example: with PNUM 3 and two packets merged, it keeps waiting until the third packet
             // arrives or the timeout passes.
-            if (actionCount == 0 && !this.FlagD || (actionCount == 0 && (DateTime.Now - this.PNUMLastTime).TotalSeconds > _ServerConfig.Overtime && this.FlagD && this.PNUM > 0) || (actionCount == 0 && this.PNUMcount >= this.PNUM && this.FlagD && this.PNUM > 0))//三个方向去考虑这个会话，1.会话中所有队列已经处理完
+            if (actionCount == 0 && (!this.FlagD || this.PNUM <= 0) || (actionCount == 0 && (DateTime.Now - this.PNUMLastTime).TotalSeconds > _ServerConfig.Overtime && this.FlagD && this.PNUM > 0) || (actionCount == 0 && this.PNUMcount >= this.PNUM && this.FlagD && this.PNUM > 0))//三个方向去考虑这个会话，1.会话中所有队列已经处理完
             {
                 this.TriggerFinishSession(this, null);
             }
@@ -384,9 +368,16 @@ namespace Quavolix.Communicate.Component.Session
                     }
                 }
                 // Result -1 or 0 means the action must be sent, or sent again. The send time and
-                // resend count are stamped before raising SendSession.
+                // resend count are stamped before raising SendSession. A sent action that got no
+                // Notice back is resent by the same rule as a failed one, then dropped.
                 if (action.DoActionResult == -1 || action.DoActionResult == 0)
                 {
+                    if (action.ResendTimes > 0 && !(action.OvertimeResend && action.ResendTimes <= _ServerConfig.ResendCount))
+                    {
+                        action.DoActionResult = 2;
+                        this.DoSessionActionQueue(saQueue, lecture);
+                        return;
+                    }
                     action.doActionTime = DateTime.Now;
                     action.ResendTimes++;
                     this.TriggerSendSession(action.ActionSession, lecture);

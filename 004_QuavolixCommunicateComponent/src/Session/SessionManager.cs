@@ -34,35 +34,39 @@ namespace Quavolix.Communicate.Component.Session
                 else
                 {
 
-                    ISession _Session = FindSession(session.SessionKey);
-                    try
+                    // Two packets of one new session key must not both start a session.
+                    lock (_SessionDict)
                     {
-                        if (_Session == null)
+                        ISession _Session = FindSession(session.SessionKey);
+                        try
+                        {
+                            if (_Session == null)
+                            {
+
+                                #region 无会话数据
+
+                                _Session = session;
+
+                                RegistSession(_Session);
+
+                                _Session.Start();
+
+                                #endregion
+                            }
+                            else
+                            {
+
+                                #region 存在会话
+
+                                _Session.Interaction(session);
+                                #endregion
+                            }
+                        }
+                        catch (Exception ex)
                         {
 
-                            #region 无会话数据
-
-                            _Session = session;
-
-                            RegistSession(_Session);
-
-                            _Session.Start();
-
-                            #endregion
+                            ExceptionLogger.Write("会话管理错误：" + ex.ToString());
                         }
-                        else
-                        {
-
-                            #region 存在会话
-
-                            _Session.Interaction(session);
-                            #endregion
-                        }
-                    }
-                    catch (Exception ex)
-                    {
-
-                        ExceptionLogger.Write("会话管理错误：" + ex.ToString());
                     }
                 }
             }
@@ -115,16 +119,15 @@ namespace Quavolix.Communicate.Component.Session
 
         private ISession FindSession(String key)
         {
-            if (_SessionDict.ContainsKey(key))
-            {
-                return _SessionDict[key];
-            }
-            return null;
+            ISession session;
+            _SessionDict.TryGetValue(key, out session);
+            return session;
         }
 
         private void UnRegistSession(ISession session)
         {
-            _SessionDict.TryRemove(session.SessionKey, out session);
+            ISession removed;
+            _SessionDict.TryRemove(session.SessionKey, out removed);
             session.Dispose();
         }
         #endregion
