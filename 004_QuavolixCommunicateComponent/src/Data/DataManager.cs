@@ -150,10 +150,10 @@ namespace Quavolix.Communicate.Component.Data
 						else
 						{
 							dataTemplate[str2] = Convert(str2, dataValue3[key3][0]);
-							string value2 = string.Format(command.DataFormat, dataTemplate.Values.ToArray());
-							stringBuffer.Push(value2);
 						}
 					}
+					string value2 = string.Format(command.DataFormat, dataTemplate.Values.ToArray());
+					stringBuffer.Push(value2);
 				}
 			}
 			return stringBuffer;

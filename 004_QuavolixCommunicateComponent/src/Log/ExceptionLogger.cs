@@ -104,8 +104,8 @@ namespace Quavolix.Communicate.Component.Log
                 }
                 catch (Exception)
                 {
-
-                    throw;
+                    // A file that cannot be deleted now is kept; this runs on the timer thread,
+                    // where a throw would end the process.
                 }
             }
         }

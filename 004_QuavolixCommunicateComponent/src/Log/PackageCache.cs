@@ -83,7 +83,15 @@ namespace Quavolix.Communicate.Component.Log
         {
             lock (_SyncRoot)
             {
-                Save();
+                // This runs on the timer thread, where a throw would end the process.
+                try
+                {
+                    Save();
+                }
+                catch (Exception ex)
+                {
+                    ExceptionLogger.Write(ex.Message);
+                }
             }
         }
 

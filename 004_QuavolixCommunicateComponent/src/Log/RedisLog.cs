@@ -34,7 +34,10 @@ namespace Quavolix.Communicate.Component.Log
                 {
                     CacheWriter.Append(_LogFile, message);
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    ExceptionLogger.Write("待发送报文写文件失败" + ex.Message + message);
+                }
             }
         }
 
@@ -56,7 +59,10 @@ namespace Quavolix.Communicate.Component.Log
                 {
                     CacheWriter.Append(_LogFile, message);
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    ExceptionLogger.Write("待发送报文写文件失败" + ex.Message + message);
+                }
             }
         }
     }

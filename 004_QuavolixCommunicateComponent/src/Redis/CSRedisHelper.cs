@@ -36,10 +36,11 @@ namespace Quavolix.Communicate.Component.Redis
                         return _instance[num];
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
                     // If the client constructor throws, the result is null and nothing is cached,
                     // so a later call tries again.
+                    ExceptionLogger.Write("Redis客户端创建失败" + ex.Message);
                     return null;
                    
                 }

@@ -219,17 +219,21 @@ namespace Quavolix.Communicate.Component.Redis
                     {
                         foreach (OnReceivePacket item in ReceivePacket.GetInvocationList())
                         {
-                            // Every item calls BeginInvoke on the whole ReceivePacket delegate and
-                            // not on item, and each call runs on a thread-pool thread while the
+                            // Each handler is started on its own, since BeginInvoke takes a
+                            // single target; each call runs on a thread-pool thread while the
                             // next receive is already posted, so handlers can run at the same time
                             // against the same dataBuffer.
-                            ReceivePacket.BeginInvoke(socketLink, ReceivePacketCallback, item);
+                            item.BeginInvoke(socketLink, ReceivePacketCallback, item);
                         }
                     }
                     handler.BeginReceive(socketLink.buffer, 0, 1024, SocketFlags.None, ReceiveCallback, socketLink);
                 }
                 else
-                { }
+                {
+                    // The server closed the link: close it too, so the next send connects again.
+                    _IsConnected = false;
+                    socketLink.Close();
+                }
             }
             catch (SocketException sex)
             {
@@ -257,9 +261,10 @@ namespace Quavolix.Communicate.Component.Redis
                 OnReceivePacket sv = (OnReceivePacket)ar.AsyncState;
                 sv.EndInvoke(ar);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                _IsConnected = false;
+                // A handler's error says nothing about the link, which stays up.
+                ExceptionLogger.Write("处理回应报文出错" + ex.Message);
                 return;
             }
             //本处不清空。应该由处理地方清空。

@@ -71,11 +71,12 @@ namespace Quavolix.Communicate.Component.Redis
         private CSRedisClient redis_SendSuccess = Redis.CSRedisHelper.Instance(2);//发送成功的数据表
         private ConcurrentDictionary<string, RedisTransmitClient> TCDic = new ConcurrentDictionary<string, RedisTransmitClient>();
         private ConcurrentBag<string> MNThread = new ConcurrentBag<string>();
+        private volatile bool _Disposed;
 
         #region 开启特定MN号的线程
         public void StartScan()
         {
-            while (true)
+            while (!_Disposed)
             {
                 // Each database-6 key is an "ip-port" name with its own scan thread. A key is
                 // added to MNThread only once and never removed, so at most one thread is started
@@ -117,7 +118,7 @@ namespace Quavolix.Communicate.Component.Redis
         #region 线程扫描相应数据库、转发、接收回应
         public void ScanRedisAndTransmit(string ipport)
         {
-            while (true)
+            while (!_Disposed)
             {
                 Thread.Sleep(1000);
                 // Every thread walks all the keys in database 1 each second and sends only the
@@ -181,24 +182,35 @@ namespace Quavolix.Communicate.Component.Redis
                         else
                         {
                             var values = value.Split('>');
+                            // An entry without its three parts can never be sent; it is dropped so
+                            // the entries after it are still sent.
+                            if (values.Length < 3)
+                            {
+                                ExceptionLogger.Write("格式不正确，无法转发：" + value);
+                                redis_WaitDB6.HDel(ipport.ToString(), item);
+                                continue;
+                            }
                             // Entries for BuIP are copied to database 1 under their QN so a reply
-                            // can be matched to them. Entries for other hosts go straight to the
-                            // success table when saving is on, without waiting for a reply.
+                            // can be matched to them, and resent from there. Entries for other
+                            // hosts go to the success table when saving is on, once they are sent.
                             if (BuIP == values[0].Split(':')[0])
                             {
                                 redis_WaitResDB.Set(item, value);
+                                SendPackage(values[0], values[2]);
                             }
                             else
                             {
-                                if (IsSave.Equals("true"))
+                                // A failed send keeps the entry, and those after it, for the next
+                                // pass.
+                                if (!SendPackage(values[0], values[2]))
+                                {
+                                    break;
+                                }
+                                if (IsSave == "true")
                                 {
                                     redis_SendSuccess.HSet(values[1], item, value);
                                 }
                             }
-                           
-                            SendPackage(values[0], values[2]);
-                            // The hash entry is removed whether the send succeeds or fails, so a
-                            // failed send for a host other than BuIP is not retried from here.
                             redis_WaitDB6.HDel(ipport.ToString(), item);
                         }
                     }
@@ -322,7 +334,7 @@ namespace Quavolix.Communicate.Component.Redis
         #region 保存转发成功的数据到另一个redis库
         private void SaveToSendSuccess(string mn, string qnstr, string value)
         {
-            if (IsSave.Equals("true"))
+            if (IsSave == "true")
             {
                 redis_SendSuccess.HSet(mn, qnstr, value);
             }
@@ -334,7 +346,7 @@ namespace Quavolix.Communicate.Component.Redis
             // Runs only while SuccesIsSave is "false", and then empties every hash in database 2
             // once every 5 hours (18,000,000 ms). With any other setting the method returns at
             // once.
-            while (IsSave.Equals("false"))
+            while (IsSave == "false")
             {
                 #region 删除，成功
                 try
@@ -369,6 +381,8 @@ namespace Quavolix.Communicate.Component.Redis
         #region 释放资源
         public void Dispose()
         {
+            // Ends the scan threads, so no disposed client is used again.
+            _Disposed = true;
             try
             {
                 foreach (var item in TCDic.Values)

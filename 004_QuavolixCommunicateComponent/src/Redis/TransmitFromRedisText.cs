@@ -242,7 +242,7 @@ namespace Quavolix.Communicate.Component.Redis
                                     // Only the exact string "true" keeps a copy in SendOver; any
                                     // other value, including a missing setting, just deletes the
                                     // file.
-                                    if (SaveTransFile.Equals("true"))
+                                    if (SaveTransFile == "true")
                                     {
                                         File.Copy(files[iCounter], cpath, true);
                                     }
@@ -285,14 +285,18 @@ namespace Quavolix.Communicate.Component.Redis
             {
                 RedisTransmitClient redisClient;
                 // The client's ReceivePacket is wired to DealReceived, so replies are matched by
-                // QN and not by the client that sent the packet.
-                if ((!TCDic.ContainsKey(ipport)) || (TCDic[ipport] == null))//连接类----正常存活时不会定时扫描
+                // QN and not by the client that sent the packet. Every folder's thread sends
+                // through here, so the dictionary is only used under its lock.
+                lock (TCDic)
                 {
-                    redisClient = new RedisTransmitClient(ipport);
-                    redisClient.ReceivePacket += DealReceived;
-                    TCDic.Add(ipport, redisClient);
+                    if ((!TCDic.ContainsKey(ipport)) || (TCDic[ipport] == null))//连接类----正常存活时不会定时扫描
+                    {
+                        redisClient = new RedisTransmitClient(ipport);
+                        redisClient.ReceivePacket += DealReceived;
+                        TCDic.Add(ipport, redisClient);
+                    }
+                    redisClient = TCDic[ipport];
                 }
-                redisClient = TCDic[ipport];
                 resu = redisClient.SendDataStr(package);
                 OperationLogger.Write("textredis转发数据：" + package);
             }
@@ -379,7 +383,7 @@ namespace Quavolix.Communicate.Component.Redis
                                                 {
                                                     Directory.CreateDirectory(Path.GetDirectoryName(sPath));
                                                 }
-                                                if (SaveTransFile.Equals("true"))
+                                                if (SaveTransFile == "true")
                                                 {
                                                     File.Copy(resPath, sPath, true);
                                                 }

@@ -38,7 +38,7 @@ namespace Quavolix.Communicate.Component.Transmit
 
         public static SocketLinkToken GetSocket(IPEndPoint ipendpoint)
         {
-            SocketLinkToken slt;
+            SocketLinkToken slt = null;
             try
             {
                 slt = new SocketLinkToken(1);
@@ -46,7 +46,11 @@ namespace Quavolix.Communicate.Component.Transmit
                 slt.ConnectSocket.Connect(ipendpoint);
             }
             catch (Exception ex)
-            { throw ex; }
+            {
+                // The socket of a failed connect is closed, so no handle is left behind.
+                slt.ConnectSocket.Close();
+                throw ex;
+            }
             return slt;
         }
 
@@ -55,10 +59,11 @@ namespace Quavolix.Communicate.Component.Transmit
             _Calculagraph.Change(-1, -1);
             foreach (string ip in Links.Keys)
             {
-                string[] twoip = ip.Split(new char[] { ':' });
-                IPEndPoint ipep = new IPEndPoint(IPAddress.Parse(twoip[0]), int.Parse(twoip[1]));
                 try
                 {
+                    // The port follows the last colon, so an IPv6 key such as [::1]:19220 parses too.
+                    int colon = ip.LastIndexOf(':');
+                    IPEndPoint ipep = new IPEndPoint(IPAddress.Parse(ip.Substring(0, colon).Trim('[', ']')), int.Parse(ip.Substring(colon + 1)));
                     SocketLinkToken slt = GetSocket(ipep);
                     Links[ip] = true;
                     System.Threading.Thread.Sleep(100);

@@ -5,6 +5,7 @@ using System.Text;
 using System.Threading;
 using Quavolix.Communicate.Common;
 using Quavolix.Communicate.Common.File;
+using Quavolix.Communicate.Component.Log;
 
 namespace Quavolix.Communicate.Component.Transmit
 {
@@ -114,9 +115,9 @@ namespace Quavolix.Communicate.Component.Transmit
                 AddTransmitInfo(transinfo);
                 WriteTransmitList();
             }
-            catch
+            catch (Exception ex)
             {
-
+                ExceptionLogger.Write("转发指令处理失败" + ex.Message);
             }
 
         }
@@ -133,6 +134,8 @@ namespace Quavolix.Communicate.Component.Transmit
                 {
                     return;
                 }
+                // The address is parsed first, so a malformed IP stores nothing in either dictionary.
+                IPEndPoint ipep = new IPEndPoint(IPAddress.Parse(transmitInfo.IP), transmitInfo.Port);
                 string ip_port = string.Format("{0}:{1}", transmitInfo.IP, transmitInfo.Port.ToString());
                 if (!TransmitMNDic.ContainsKey(transmitInfo.EquipMN))
                 {
@@ -145,7 +148,6 @@ namespace Quavolix.Communicate.Component.Transmit
                     ConcurrentDictionary<string, IPEndPoint> tlist = new ConcurrentDictionary<string, IPEndPoint>();
                     TransmitMNDic_IPEndPoint.AddOrUpdate(transmitInfo.EquipMN, tlist, (keyt, value) => { if (value != tlist) { value = tlist; } return value; });
                 }
-                IPEndPoint ipep = new IPEndPoint(IPAddress.Parse(transmitInfo.IP), transmitInfo.Port);
                 TransmitMNDic_IPEndPoint[transmitInfo.EquipMN].AddOrUpdate(ip_port, ipep, (keyt, value) => { if (value != ipep) { value = ipep; } return value; });
             }
 
@@ -157,8 +159,7 @@ namespace Quavolix.Communicate.Component.Transmit
         private static void WriteTransmitList()
         {
             System.Text.StringBuilder string_builder = new System.Text.StringBuilder();
-            object ojb_lock = new object();
-            lock (ojb_lock)
+            lock (_lock)
             {
                 foreach (ConcurrentDictionary<string, TransmitInfo> tlist in TransmitMNDic.Values)
                 {
@@ -178,8 +179,10 @@ namespace Quavolix.Communicate.Component.Transmit
                 {
                     CacheWriter.Write(_TransmitFile, string_builder.ToString());
                 }
-                catch
-                { }
+                catch (Exception ex)
+                {
+                    ExceptionLogger.Write("转发列表写文件失败" + ex.Message);
+                }
             }
         }
 

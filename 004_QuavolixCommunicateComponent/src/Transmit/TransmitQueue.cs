@@ -44,12 +44,12 @@ namespace Quavolix.Communicate.Component.Transmit
         /// </summary>
         public void Push(string package)
         {
-            // Enqueue happens outside the lock, so a packet may land in the queue being swapped
-            // out; it is then sent from the file or the new queue.
-            WaitSendQueue.Enqueue(package);
             ConcurrentQueue<string> fullQueue = null;
             lock (ojb_Lock)
             {
+                // Enqueued under the lock, so no packet lands in a queue already swapped out and
+                // saved.
+                WaitSendQueue.Enqueue(package);
                 // At CacheCount packets the live queue is swapped for an empty one and the full
                 // one is written to a file.
                 if (WaitSendQueue.Count >= tc.CacheCount)
@@ -60,10 +60,8 @@ namespace Quavolix.Communicate.Component.Transmit
             }
             if (fullQueue != null)
             {
-                string fileName = saveQueue(fullQueue);
-                // saveQueue already enqueues the file name, so each cache file is listed twice in
-                // FileList.
-                FileList.Enqueue(fileName);
+                // saveQueue also lists the file in FileList.
+                saveQueue(fullQueue);
             }
         }
         private ConcurrentQueue<string> WaitSendQueue
@@ -84,6 +82,7 @@ namespace Quavolix.Communicate.Component.Transmit
         TransmitConfig tc = ConfigManager.GetTransmitConfig();
 
         private object ojb_Lock = new object();
+        private volatile bool _Disposed;
         public TransmitQueue(string mn, IPEndPoint ipendpoint)
         {
             this.MN = mn;
@@ -93,8 +92,7 @@ namespace Quavolix.Communicate.Component.Transmit
             // Registers the target before the send loop starts reading its link state.
             TansmitClientLinkManger.RegistIPEndPoint(this.TargertIPEndPoint);
             Action action = Start;
-            // Runs Start on a thread-pool thread for the lifetime of the process; the loop never
-            // exits.
+            // Runs Start on a thread-pool thread until Dispose ends its loop.
             action.BeginInvoke(null, null);
         }
         /// <summary>
@@ -103,7 +101,7 @@ namespace Quavolix.Communicate.Component.Transmit
         private void Start()
         {
             SocketLinkToken slt = null;
-            while (true)
+            while (!_Disposed)
             {
                 // 创建socket连接
                 if (slt == null)
@@ -160,6 +158,11 @@ namespace Quavolix.Communicate.Component.Transmit
                     }
                 }
 
+                // A failed cache file dropped the link; it is made again on the next pass.
+                if (slt == null)
+                {
+                    continue;
+                }
                 // 发送待发送的所有包
                 try
                 {
@@ -174,6 +177,10 @@ namespace Quavolix.Communicate.Component.Transmit
                     Thread.Sleep(10000);
                 }
                 Thread.Sleep(3000);
+            }
+            if (slt != null)
+            {
+                slt.Dispose();
             }
         }
         /// <summary>
@@ -243,7 +250,16 @@ namespace Quavolix.Communicate.Component.Transmit
         /// </summary>
         public void Dispose()
         {
-            this.saveQueue(this.WaitSendQueue);
+            // Stops the send loop, and saves the live queue swapped out, so its packets are sent
+            // once, from the file.
+            _Disposed = true;
+            ConcurrentQueue<string> liveQueue;
+            lock (ojb_Lock)
+            {
+                liveQueue = this.WaitSendQueue;
+                this.WaitSendQueue = new ConcurrentQueue<string>();
+            }
+            this.saveQueue(liveQueue);
         }
     }
 }

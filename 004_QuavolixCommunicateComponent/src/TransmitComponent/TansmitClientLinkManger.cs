@@ -52,6 +52,8 @@ namespace Quavolix.Communicate.Component.TransmitComponent
             }
             catch (Exception ex)
             {
+                // The socket of a failed connect is closed, so no handle is left behind.
+                _SocketLinkToken.ConnectSocket.Close();
                 throw ex;
             }
             return _SocketLinkToken;
@@ -63,10 +65,11 @@ namespace Quavolix.Communicate.Component.TransmitComponent
 
             foreach (string ipPort in Links.Keys)
             {
-                string[] tmp = ipPort.Split(':');
-                IPEndPoint _IPEndPoint = new IPEndPoint(IPAddress.Parse(tmp[0]), Int32.Parse(tmp[1]));
                 try
                 {
+                    // The port follows the last colon, so an IPv6 key such as [::1]:19220 parses too.
+                    int colon = ipPort.LastIndexOf(':');
+                    IPEndPoint _IPEndPoint = new IPEndPoint(IPAddress.Parse(ipPort.Substring(0, colon).Trim('[', ']')), Int32.Parse(ipPort.Substring(colon + 1)));
                     SocketLinkToken _SocketLinkToken = GetSocket(_IPEndPoint);
 
                     Links[ipPort] = true;

@@ -6,6 +6,7 @@ using System.Net;
 using System.Text;
 using System.Threading;
 using Quavolix.Communicate.Core.Interface;
+using Quavolix.Communicate.Component.Log;
 
 namespace Quavolix.Communicate.Component.TransmitComponent
 {
@@ -116,9 +117,9 @@ namespace Quavolix.Communicate.Component.TransmitComponent
 
                 
             }
-            catch 
+            catch (Exception ex)
             {
-
+                ExceptionLogger.Write("转发链路设置失败" + ex.Message);
             }
         }
 
@@ -136,6 +137,8 @@ namespace Quavolix.Communicate.Component.TransmitComponent
                 {
                     return;
                 }
+                // The address is parsed first, so a malformed IP stores nothing in either dictionary.
+                var ipep = new IPEndPoint(IPAddress.Parse(transmitInfo.IP), transmitInfo.Port);
                 ipport = String.Format("{0}:{1}", transmitInfo.IP, transmitInfo.Port.ToString());
                 if (!TransmitMNDic.ContainsKey(transmitInfo.EquipMN))
                 {
@@ -176,7 +179,6 @@ namespace Quavolix.Communicate.Component.TransmitComponent
                         });
                 }
 
-                var ipep = new IPEndPoint(IPAddress.Parse(transmitInfo.IP), transmitInfo.Port);
                 TransmitMNDic_IPEndPoint[transmitInfo.EquipMN].AddOrUpdate(ipport, ipep,
                     (keyt, value) =>
                     {
@@ -196,7 +198,7 @@ namespace Quavolix.Communicate.Component.TransmitComponent
         {
             StringBuilder transStr = new StringBuilder();
             //清理链路
-            lock (new object())
+            lock (_lock)
             {
                 foreach (ConcurrentDictionary<string, TransmitInfo> transmitDictionary in TransmitMNDic.Values)
                 {
@@ -218,8 +220,9 @@ namespace Quavolix.Communicate.Component.TransmitComponent
                 {
                     Quavolix.Communicate.Common.File.CacheWriter.Write(_TransmitFile, transStr.ToString());
                 }
-                catch
+                catch (Exception ex)
                 {
+                    ExceptionLogger.Write("转发链路写文件失败" + ex.Message);
                 }
                 #endregion
 

@@ -30,10 +30,12 @@ namespace Quavolix.Communicate.Component.TransmitComponent
             start.BeginInvoke(null, null);
         }
 
+        private volatile bool _Disposed;
+
         private void Start()
         {
             Core.LinkToken.SocketLinkToken sltoken = null;
-            while (true)
+            while (!_Disposed)
             {
                 if (sltoken == null)
                 {
@@ -85,6 +87,11 @@ namespace Quavolix.Communicate.Component.TransmitComponent
                         }
                     }
                 }
+                //缓存文件发送失败时链路已断开，下一轮重新建立
+                if (sltoken == null)
+                {
+                    continue;
+                }
                 try
                 {
                     send(WaitSendQueue, sltoken);
@@ -98,6 +105,10 @@ namespace Quavolix.Communicate.Component.TransmitComponent
                 }
                 
                 System.Threading.Thread.Sleep(3000);
+            }
+            if (sltoken != null)
+            {
+                sltoken.Dispose();
             }
         }
 
@@ -147,7 +158,15 @@ namespace Quavolix.Communicate.Component.TransmitComponent
 
         public void Dispose()
         {
-            saveQueue(WaitSendQueue);
+            //停止发送线程，并把换下的待发送队列存为文件，只从文件发送一次
+            _Disposed = true;
+            ConcurrentQueue<string> liveQueue;
+            lock (ojb_Lock)
+            {
+                liveQueue = WaitSendQueue;
+                WaitSendQueue = new ConcurrentQueue<string>();
+            }
+            saveQueue(liveQueue);
         }
 
         public string MN { get; set; }
@@ -155,10 +174,11 @@ namespace Quavolix.Communicate.Component.TransmitComponent
         private object ojb_Lock = new object();
         public void Push(string package)
         {
-            WaitSendQueue.Enqueue(package);
             ConcurrentQueue<string> needSave = null;
             lock (ojb_Lock)
             {
+                //在锁内入队，换下并保存的队列不会再收到数据
+                WaitSendQueue.Enqueue(package);
                 if (WaitSendQueue.Count >= tc.CacheCount)
                 {
                     needSave = WaitSendQueue;
@@ -167,8 +187,8 @@ namespace Quavolix.Communicate.Component.TransmitComponent
             }
             if (needSave != null)
             {
-                string fileName = saveQueue(needSave);
-                FileList.Enqueue(fileName);
+                //saveQueue已把文件加入FileList
+                saveQueue(needSave);
             }
         }
 
