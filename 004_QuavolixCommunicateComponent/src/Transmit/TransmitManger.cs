@@ -246,9 +246,13 @@ namespace Quavolix.Communicate.Component.Transmit
                 // Key format "MN_ip:port", matching the keys rebuilt from cache files in the
                 // constructor.
                 string temp_mn = string.Format("{0}_{1}", MN, ip.ToString().ToString());
-                if (!QueueDic.ContainsKey(temp_mn))
+                // One queue per key: building a queue starts its send thread.
+                lock (QueueDic)
                 {
-                    QueueDic.TryAdd(temp_mn, new TransmitQueue(MN, ip));
+                    if (!QueueDic.ContainsKey(temp_mn))
+                    {
+                        QueueDic.TryAdd(temp_mn, new TransmitQueue(MN, ip));
+                    }
                 }
                 TransmitQueue transmitQueue = QueueDic[temp_mn];
                 for (int i = 0; i < originalPackages.Count; i++)

@@ -98,9 +98,13 @@ namespace Quavolix.Communicate.Component.TransmitComponent
             foreach (var item in ipPortList)
             {
                 var dictKey = item.ToString().ToString();
-                if (!QueueDic.ContainsKey(dictKey))
+                //一个目标只建一个队列：建队列会启动发送线程
+                lock (QueueDic)
                 {
-                    QueueDic.TryAdd(dictKey, new TransmitQueue(item));
+                    if (!QueueDic.ContainsKey(dictKey))
+                    {
+                        QueueDic.TryAdd(dictKey, new TransmitQueue(item));
+                    }
                 }
 
                 TransmitQueue queue = QueueDic[dictKey];
