@@ -127,11 +127,37 @@ namespace Quavolix.Communicate.Tests
 
             Assert.Equal(PackageTool.PackDatagramOfPacket(Command(mn, qn)), station.WaitFor(5, "QN=" + qn) + "\r\n");
             Assert.Equal("4|", Row(id));
-            station.Answer("QN=" + qn + ";ST=91;CN=9011;PW=123456;MN=" + mn + ";Flag=4;CP=&&QnRtn=1&&");
+            // The 9011 comes in two reads; the part of the first read waits for the rest.
+            string reply = PackageTool.PackDatagramOfPacket("QN=" + qn + ";ST=91;CN=9011;PW=123456;MN=" + mn + ";Flag=4;CP=&&QnRtn=1&&");
+            station.AnswerRaw(reply.Substring(0, 30));
+            Thread.Sleep(500);
+            station.AnswerRaw(reply.Substring(30));
             Assert.Equal("1|" + Text("1"), WaitForRow(id, "1|" + Text("1"), 5));
             station.Answer("QN=" + qn + ";ST=91;CN=9012;PW=123456;MN=" + mn + ";Flag=4;CP=&&ExeRtn=1&&");
             string both = "1|" + Text("1") + ";" + ConfigAdapter.ResultConfig.ExecuteResultDic["1"];
             Assert.Equal(both, WaitForRow(id, both, 5));
+        }
+
+        [Fact]
+        public void TasksForOneStationShareItsLinkWhichClosesOnceTheyAreDone()
+        {
+            Target station = Target.At("127.0.0.1", 19234);
+            string mn = Packets.NewMn("AML"), first = Packets.NewQn(), second = Packets.NewQn();
+            int timeOut = int.Parse(ConfigurationManager.AppSettings["TimeOut"]);
+            AddTask(Guid.NewGuid().ToString(), mn, Command(mn, first), "127.0.0.1", 19234);
+            AutoMonitorControlBizlogic.DoSendAction();
+            Assert.NotNull(station.WaitFor(5, "QN=" + first));
+
+            // The next poll finds the first task still waiting: the second joins its queue and link.
+            AddTask(Guid.NewGuid().ToString(), mn, Command(mn, second), "127.0.0.1", 19234);
+            AutoMonitorControlBizlogic.DoSendAction();
+            station.Answer("QN=" + first + ";ST=91;CN=9011;PW=123456;MN=" + mn + ";Flag=4;CP=&&QnRtn=1&&");
+            station.Answer("QN=" + first + ";ST=91;CN=9012;PW=123456;MN=" + mn + ";Flag=4;CP=&&ExeRtn=1&&");
+            Assert.NotNull(station.WaitFor(3 * timeOut, "QN=" + second));
+            Assert.Single(station.Links);
+
+            // The second times out, the queue is empty, and its link is closed.
+            Assert.NotNull(Wait.For(() => station.Links.All(l => l.Closed) ? "closed" : null, 3 * timeOut + 2));
         }
 
         [Fact]

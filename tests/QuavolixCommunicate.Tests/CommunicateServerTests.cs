@@ -1,8 +1,11 @@
 using System;
 using System.Globalization;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using Quavolix.Communicate.Component.Protocol;
+using Quavolix.Communicate.Component.Server;
 using Xunit;
 
 namespace Quavolix.Communicate.Tests
@@ -89,6 +92,22 @@ namespace Quavolix.Communicate.Tests
         }
 
         [Fact]
+        public void RequestReachesADeviceThatLinkedAgainBeforeItsOldLinkClosed()
+        {
+            string mn = Packets.NewMn("RLK"), qn = Packets.NewQn();
+            Peer old = RegisteredDevice(mn);
+            using (Peer device = RegisteredDevice(mn))
+            using (Peer client = new Peer(Packets.Config.ClientServer.Port))
+            {
+                old.Dispose();
+                Thread.Sleep(1000);
+                client.Send("QN=" + qn + ";ST=32;CN=1011;PW=123456;MN=" + mn + ";Flag=5;CP=&&PolId=a21026&&");
+
+                Assert.NotNull(device.WaitFor(10, "QN=" + qn, "CN=1011"));
+            }
+        }
+
+        [Fact]
         public void RequestForAPollutantTheDeviceNeverReportedIsAnswered101()
         {
             string mn = Packets.NewMn("POL"), qn = Packets.NewQn();
@@ -139,6 +158,36 @@ namespace Quavolix.Communicate.Tests
 
                 Assert.Equal(mn + "," + qn + ",20261213120000,a21026,1.5,1.1,1.2,1.3,N",
                     Wait.For(() => Packets.FindLine(Path.Combine(Packets.Base, "Data", "22_2051"), mn), 10));
+            }
+        }
+
+        [Fact]
+        public void ParameterValuesAreStoredAsOneRecordEach()
+        {
+            string mn = Packets.NewMn("PAR"), qn = Packets.NewQn();
+            using (Peer device = new Peer(Packets.Config.EquipServer.Port))
+            {
+                device.Send("QN=" + qn + ";ST=22;CN=2051;PW=123456;MN=" + mn + ";Flag=4;CP=&&DataTime=20261213120000;a21026-Cou=1.5,a21026-Min=1.1,a21026-Avg=1.2,a21026-Max=1.3,a21026-Flag=N;a21026-i12001-Info=7&&");
+
+                string folder = Path.Combine(Packets.Base, "Data", "22_2051");
+                Assert.NotNull(Wait.For(() => Packets.FindLine(folder, mn + "," + qn + ",20261213120000,a21026,"), 10));
+                // The packet's own fields first, then the value in each field the data area does not fill.
+                Assert.Equal(new[] { mn + "," + qn + ",20261213120000,i12001,7,7,7,7,4" }, Packets.FindLines(folder, mn + "," + qn + ",20261213120000,i12001"));
+            }
+        }
+
+        [Fact]
+        public void ServerOnAPortInUseReportsThatItDidNotStart()
+        {
+            TcpListener taken = new TcpListener(IPAddress.Any, 19235);
+            taken.Start();
+            try
+            {
+                Assert.ThrowsAny<SocketException>(() => new EquipServer(19235, 1, 10).Start());
+            }
+            finally
+            {
+                taken.Stop();
             }
         }
 

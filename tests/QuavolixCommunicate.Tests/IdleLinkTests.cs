@@ -1,7 +1,9 @@
+using System;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using Quavolix.Communicate.Component.Server;
+using Quavolix.Communicate.Core.LinkToken;
 using Xunit;
 
 namespace Quavolix.Communicate.Tests
@@ -43,6 +45,29 @@ namespace Quavolix.Communicate.Tests
             finally
             {
                 server.Dispose();
+            }
+        }
+
+        [Fact]
+        public void SocketLinkDisposedAsAnyDisposableClosesItsSocket()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            try
+            {
+                SocketLink link = new SocketLink(8192) { clientSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp) };
+                link.clientSocket.Connect((IPEndPoint)listener.LocalEndpoint);
+                using (Socket peer = listener.AcceptSocket())
+                {
+                    ((IDisposable)link).Dispose();
+                    peer.ReceiveTimeout = 5000;
+
+                    Assert.Equal(0, peer.Receive(new byte[16]));
+                }
+            }
+            finally
+            {
+                listener.Stop();
             }
         }
     }

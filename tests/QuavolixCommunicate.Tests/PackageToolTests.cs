@@ -48,6 +48,18 @@ namespace Quavolix.Communicate.Tests
         }
 
         [Fact]
+        public void EntryWithoutAFrameIsSkippedAndTheFramesAfterItAreRead()
+        {
+            StringBuffer entries = new StringBuffer(4);
+            entries.Push("junk");
+            entries.Push(PackageTool.PackDatagramOfPacket(Data));
+
+            StringBuffer packets = PackageTool.GetPackets(entries);
+            Assert.Equal(1, packets.Count);
+            Assert.Equal(Data, packets[0]);
+        }
+
+        [Fact]
         public void HeadWithoutTailWaitsForTheNextRead()
         {
             string frame = PackageTool.PackDatagramOfPacket(Data);

@@ -2,6 +2,7 @@ using System;
 using Quavolix.Communicate.Component.DGI;
 using Quavolix.Communicate.Component.Protocol;
 using Quavolix.Communicate.Component.Server;
+using Quavolix.Communicate.Config.Entity;
 using Quavolix.Communicate.Core.Interface;
 using Xunit;
 
@@ -57,8 +58,19 @@ namespace Quavolix.Communicate.Tests
             // A placeholder the session has no value for is a configuration error.
             Exception missing = Assert.Throws<Exception>(() => ProtocolTool.PackPacketFromSession(Request("QN=5;ST=32;CN=1012;MN=" + mn + ";Flag=5;CP=&&PolId=a21026&&"), BaseServer.Equip));
             Assert.Contains("SystemTime", missing.Message);
+            // A version 2 device (Flag 9): its version bits are 10, so the request's A bit gives 1001.
+            string mn2 = Packets.NewMn("TP2");
+            DgiManager.OnRecieveSession(ProtocolTool.ParsSessionFromPacket(Packets.Data2011(mn2, "7", 9)));
+            Assert.Equal("QN=8;ST=32;CN=1011;PW=123456;MN=" + mn2 + ";Flag=9;CP=&&PolId=a21026&&",
+                ProtocolTool.PackPacketFromSession(Request("QN=8;ST=32;CN=1011;MN=" + mn2 + ";Flag=5;CP=&&PolId=a21026&&"), BaseServer.Equip));
             // No template towards the source for a request.
             Assert.Equal(string.Empty, ProtocolTool.PackPacketFromSession(Request("QN=6;ST=32;CN=1011;MN=" + mn + ";Flag=5;CP=&&PolId=a21026&&"), BaseServer.Client));
+        }
+
+        [Fact]
+        public void CommandWithoutADataFormatHasAnEmptyTemplate()
+        {
+            Assert.Empty(new Command { CN = "9013" }.GetDataTemplate());
         }
 
         private static ISession Request(string packet)

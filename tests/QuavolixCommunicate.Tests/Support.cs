@@ -25,6 +25,9 @@ namespace Quavolix.Communicate.Tests
         /// <summary>The MN that TransmitFile.dat gives its own forwarding target, 127.0.0.3:19222.</summary>
         public static readonly string ListedMn = Packets.NewMn("TFL");
 
+        /// <summary>The MN whose TransmitFile.dat target, 127.0.0.3:19224, nobody listens on until a test does.</summary>
+        public static readonly string DownMn = Packets.NewMn("TFD");
+
         public ServerFixture()
         {
             // A clean run: no logs, forwarding files or Redis entries of earlier runs.
@@ -43,7 +46,9 @@ namespace Quavolix.Communicate.Tests
                     CSRedisHelper.Instance(db).Del(keys);
                 }
             }
-            File.WriteAllText(Path.Combine(Packets.Base, "TransmitFile.dat"), string.Format("{0},127.0.0.3,19222,{1:yyyy-MM-dd HH:mm:ss},{2:yyyy-MM-dd HH:mm:ss}\r\n", ListedMn, DateTime.Now.AddHours(-1), DateTime.Now.AddDays(1)));
+            string line = "{0},127.0.0.3,{1},{2:yyyy-MM-dd HH:mm:ss},{3:yyyy-MM-dd HH:mm:ss}\r\n";
+            File.WriteAllText(Path.Combine(Packets.Base, "TransmitFile.dat"),
+                string.Format(line, ListedMn, 19222, DateTime.Now.AddHours(-1), DateTime.Now.AddDays(1)) + string.Format(line, DownMn, 19224, DateTime.Now.AddHours(-1), DateTime.Now.AddDays(1)));
             StartedAt = DateTime.Now;
             CommunicateServer.Instance.Start();
         }
@@ -107,13 +112,20 @@ namespace Quavolix.Communicate.Tests
         /// <summary>The first line holding the text in the files under a folder (GBK, as the program writes them), or null.</summary>
         public static string FindLine(string folder, string text, string pattern = "*")
         {
+            return FindLines(folder, text, pattern).FirstOrDefault();
+        }
+
+        /// <summary>Every line holding the text in the files under a folder.</summary>
+        public static List<string> FindLines(string folder, string text, string pattern = "*")
+        {
             if (!Directory.Exists(folder))
             {
-                return null;
+                return new List<string>();
             }
             return Directory.GetFiles(folder, pattern, SearchOption.AllDirectories)
                 .SelectMany(ReadLines)
-                .FirstOrDefault(l => l.Contains(text));
+                .Where(l => l.Contains(text))
+                .ToList();
         }
 
         /// <summary>Reads a file the server may be writing at the same moment.</summary>
@@ -133,6 +145,9 @@ namespace Quavolix.Communicate.Tests
     {
         private readonly Socket _Socket;
         private readonly StringBuilder _Received = new StringBuilder();
+
+        /// <summary>Set once the other side closed the link (or this side did).</summary>
+        public bool Closed { get; private set; }
 
         public Peer(int port) : this(Connected(port))
         {
@@ -196,6 +211,7 @@ namespace Quavolix.Communicate.Tests
             catch (Exception)
             {
             }
+            Closed = true;
         }
 
         public void Dispose()
@@ -237,6 +253,28 @@ namespace Quavolix.Communicate.Tests
             }
         }
 
+        /// <summary>The links accepted so far (since the last Drop).</summary>
+        public Peer[] Links
+        {
+            get
+            {
+                lock (_Links)
+                {
+                    return _Links.ToArray();
+                }
+            }
+        }
+
+        /// <summary>Closes every link, as a target that restarts does; new links are still accepted.</summary>
+        public void Drop()
+        {
+            lock (_Links)
+            {
+                _Links.ForEach(l => l.Dispose());
+                _Links.Clear();
+            }
+        }
+
         public string WaitFor(int seconds, params string[] texts)
         {
             return Wait.ForFrame(() => Frames, seconds, texts);
@@ -245,13 +283,18 @@ namespace Quavolix.Communicate.Tests
         /// <summary>Answers on every link, as the target's reply reaches whichever forwarder sent the packet.</summary>
         public void Answer(string data)
         {
+            AnswerRaw(PackageTool.PackDatagramOfPacket(data));
+        }
+
+        public void AnswerRaw(string text)
+        {
             lock (_Links)
             {
                 foreach (Peer link in _Links)
                 {
                     try
                     {
-                        link.Send(data);
+                        link.SendRaw(text);
                     }
                     catch (SocketException)
                     {

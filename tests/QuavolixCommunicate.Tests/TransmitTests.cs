@@ -2,6 +2,9 @@ using System;
 using System.Configuration;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 using System.Text.RegularExpressions;
 using Quavolix.Communicate.Component.Log;
 using Quavolix.Communicate.Component.Protocol;
@@ -80,6 +83,64 @@ namespace Quavolix.Communicate.Tests
             Upload(ServerFixture.ListedMn, qn);
 
             Assert.NotNull(listed.WaitFor(45, "QN=" + qn + ";", "MN=" + ServerFixture.ListedMn));
+        }
+
+        [Fact]
+        public void PacketForATargetThatIsDownIsSentOnceItIsUp()
+        {
+            string qn = Packets.NewQn();
+            Upload(ServerFixture.DownMn, qn);
+
+            // The scanner finds the new target within 30 s and cannot link; the packet waits in db 6.
+            Thread.Sleep(35000);
+            Target late = Target.At("127.0.0.3", 19224);
+            Assert.NotNull(late.WaitFor(10, "QN=" + qn + ";", "MN=" + ServerFixture.DownMn));
+        }
+
+        [Fact]
+        public void ForwarderLinksAgainAfterTheTargetClosedItsLink()
+        {
+            Target other = Listen(OtherTarget);
+            string mn = Packets.NewMn("DRP"), first = Packets.NewQn(), second = Packets.NewQn();
+            Upload(mn, first);
+            Assert.NotNull(other.WaitFor(45, "QN=" + first + ";"));
+
+            other.Drop();
+            Thread.Sleep(1000);
+            Upload(mn, second);
+            Assert.NotNull(other.WaitFor(45, "QN=" + second + ";"));
+        }
+
+        [Fact]
+        public void MalformedWaitingEntryIsDroppedAndTheOthersAreStillSent()
+        {
+            Target other = Listen(OtherTarget);
+            string hash = OtherTarget.TransmitAimIP + "-" + OtherTarget.TransmitAimPort, bad = Guid.NewGuid().ToString();
+            CSRedisHelper.Instance(6).HSet(hash, bad, "no parts");
+            string mn = Packets.NewMn("BAD"), qn = Packets.NewQn();
+            Upload(mn, qn);
+
+            Assert.NotNull(other.WaitFor(45, "QN=" + qn + ";"));
+            Assert.Null(CSRedisHelper.Instance(6).HGet(hash, bad));
+        }
+
+        [Fact]
+        public void IPv6TargetIsCheckedLikeAnIPv4One()
+        {
+            TcpListener listener = new TcpListener(IPAddress.IPv6Loopback, 19225);
+            listener.Start();
+            try
+            {
+                IPEndPoint target = new IPEndPoint(IPAddress.IPv6Loopback, 19225);
+                TansmitClientLinkManger.RegistIPEndPoint(target);
+
+                // The link check runs every 10 seconds.
+                Assert.NotNull(Wait.For(() => TansmitClientLinkManger.Links[target.ToString()] ? "up" : null, 25));
+            }
+            finally
+            {
+                listener.Stop();
+            }
         }
 
         [Fact]
