@@ -19,6 +19,9 @@ namespace Quavolix.Communicate.CommunicateServer
 				Component.Server.CommunicateServer.Instance.Start();
 			} catch (Exception ex) {
 				ExceptionLogger.Write(ex.ToString());
+				// The loggers save every 3 seconds; the pause lets the reason reach the log file
+				// before the process ends.
+				Thread.Sleep(5000);
 				throw;
 			}
 		}
