@@ -39,16 +39,21 @@ namespace Quavolix.Communicate.Component.Transmit
             {
             while (true)
             {
-                if (queue.Count <= 0)
+                // The sender may drain the same queue: each packet is written and dequeued under
+                // the queue's lock, so it is saved or sent once.
+                lock (queue)
                 {
-                    break;
-                }
-                else
-                {
-                    string p;
-                    queue.TryPeek(out p);
-                    Common.File.CacheWriter.Write(strPath, fileName, string.Format("{0}",p) );
-                    queue.TryDequeue(out p);
+                    if (queue.Count <= 0)
+                    {
+                        break;
+                    }
+                    else
+                    {
+                        string p;
+                        queue.TryPeek(out p);
+                        Common.File.CacheWriter.Write(strPath, fileName, string.Format("{0}",p) );
+                        queue.TryDequeue(out p);
+                    }
                 }
             }
             }

@@ -198,17 +198,22 @@ namespace Quavolix.Communicate.Component.Transmit
                         string temp = string.Empty;
                         try
                         {
-                            //将待转发的队列的数据取出来
-                            packagesQueue.TryPeek(out temp);
-
-                            // Packets lacking the datagram tail get CRLF appended before sending.
-                            if (temp != null && this.MN != string.Empty && temp.IndexOf(Datagram.Tail, 0) < 0)
+                            // Push may save this queue to a file at the same time: each packet is
+                            // peeked and dequeued under the queue's lock, so it is sent or saved once.
+                            lock (packagesQueue)
                             {
-                                temp = string.Format("{0}\r\n", temp);
-                            }
-                            slt.Send(temp);
+                                //将待转发的队列的数据取出来
+                                packagesQueue.TryPeek(out temp);
 
-                            packagesQueue.TryDequeue(out temp);
+                                // Packets lacking the datagram tail get CRLF appended before sending.
+                                if (temp != null && this.MN != string.Empty && temp.IndexOf(Datagram.Tail, 0) < 0)
+                                {
+                                    temp = string.Format("{0}\r\n", temp);
+                                }
+                                slt.Send(temp);
+
+                                packagesQueue.TryDequeue(out temp);
+                            }
                         }
                         catch (Exception e)
                         {

@@ -23,20 +23,24 @@ namespace Quavolix.Communicate.Component.TransmitComponent
             {
                 while (true)
                 {
-                    if (queue.Count <= 0)
+                    //发送线程可能同时取同一队列：每包在队列锁内写入并出队，只保存或只发送一次
+                    lock (queue)
+                    {
+                        if (queue.Count <= 0)
 
-                    { break; }
+                        { break; }
 
-                    string str;
+                        string str;
 
 
-                    queue.TryPeek(out str);
+                        queue.TryPeek(out str);
 
-                    #region 写入缓冲
-                    CacheWriter.Write(path, fileName, String.Format("{0}", str));
-                    #endregion
+                        #region 写入缓冲
+                        CacheWriter.Write(path, fileName, String.Format("{0}", str));
+                        #endregion
 
-                    queue.TryDequeue(out str);
+                        queue.TryDequeue(out str);
+                    }
                 }
             }
             catch (IOException ex)

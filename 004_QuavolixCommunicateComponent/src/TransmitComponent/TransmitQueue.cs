@@ -123,13 +123,17 @@ namespace Quavolix.Communicate.Component.TransmitComponent
                         string Package = string.Empty;
                         try
                         {
-                            packagesQueue.TryPeek(out Package);
-                            if (Package != null && MN != string.Empty && (Package.IndexOf(Config.Entity.Datagram.Tail, 0) < 0))
+                            //Push可能同时把本队列存为文件：每包在队列锁内取出，只发送或只保存一次
+                            lock (packagesQueue)
                             {
-                                Package = string.Format("{0}\r\n", Package);
+                                packagesQueue.TryPeek(out Package);
+                                if (Package != null && MN != string.Empty && (Package.IndexOf(Config.Entity.Datagram.Tail, 0) < 0))
+                                {
+                                    Package = string.Format("{0}\r\n", Package);
+                                }
+                                slt.Send(Package);
+                                packagesQueue.TryDequeue(out Package);
                             }
-                            slt.Send(Package);
-                            packagesQueue.TryDequeue(out Package);
                         }
                         catch (Exception ex)
                         { throw ex; }
