@@ -61,6 +61,8 @@ namespace Quavolix.Communicate.Tests
     [Collection("server")]
     public class AutoMonitorControlTests : IClassFixture<SqlServerStubFixture>
     {
+        private static int TimeOut { get { return int.Parse(ConfigurationManager.AppSettings["TimeOut"]); } }
+
         private static string Text(string code)
         {
             return ConfigAdapter.ResultConfig.RequestResultDic[code];
@@ -143,7 +145,6 @@ namespace Quavolix.Communicate.Tests
         {
             Target station = Target.At("127.0.0.1", 19234);
             string mn = Packets.NewMn("AML"), first = Packets.NewQn(), second = Packets.NewQn();
-            int timeOut = int.Parse(ConfigurationManager.AppSettings["TimeOut"]);
             AddTask(Guid.NewGuid().ToString(), mn, Command(mn, first), "127.0.0.1", 19234);
             AutoMonitorControlBizlogic.DoSendAction();
             Assert.NotNull(station.WaitFor(5, "QN=" + first));
@@ -153,11 +154,11 @@ namespace Quavolix.Communicate.Tests
             AutoMonitorControlBizlogic.DoSendAction();
             station.Answer("QN=" + first + ";ST=91;CN=9011;PW=123456;MN=" + mn + ";Flag=4;CP=&&QnRtn=1&&");
             station.Answer("QN=" + first + ";ST=91;CN=9012;PW=123456;MN=" + mn + ";Flag=4;CP=&&ExeRtn=1&&");
-            Assert.NotNull(station.WaitFor(3 * timeOut, "QN=" + second));
+            Assert.NotNull(station.WaitFor(3 * TimeOut, "QN=" + second));
             Assert.Single(station.Links);
 
             // The second times out, the queue is empty, and its link is closed.
-            Assert.NotNull(Wait.For(() => station.Links.All(l => l.Closed) ? "closed" : null, 3 * timeOut + 2));
+            Assert.NotNull(Wait.For(() => station.Links.All(l => l.Closed) ? "closed" : null, 3 * TimeOut + 2));
         }
 
         [Fact]
@@ -170,8 +171,7 @@ namespace Quavolix.Communicate.Tests
             AutoMonitorControlBizlogic.DoSendAction();
 
             Assert.NotNull(station.WaitFor(5, "QN=" + qn));
-            int timeOut = int.Parse(ConfigurationManager.AppSettings["TimeOut"]);
-            Assert.Equal("1|" + Text("9999"), WaitForRow(id, "1|" + Text("9999"), 3 * timeOut + 2));
+            Assert.Equal("1|" + Text("9999"), WaitForRow(id, "1|" + Text("9999"), 3 * TimeOut + 2));
         }
 
         [Fact]
