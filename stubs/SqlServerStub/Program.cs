@@ -4,7 +4,7 @@
 // and hands each statement to SQLite through Microsoft.Data.Sqlite, rewriting only the T-SQL the project's
 // statements need (Database.cs). A new database file is created from the T-SQL schema files given.
 //
-//   dotnet run --project stubs/SqlServerStub -- --port 1433 --db amddb.sqlite --schema 001_QuavolixCommunicateAutoMonitorCo/cmd_task.sql
+//   dotnet run --project stubs/SqlServerStub -- --port 1433 --db amddb.sqlite --schema Quavolix.Communicate.AutoMonitorControl/cmd_task.sql
 using System;
 using System.Collections.Generic;
 using System.Net;

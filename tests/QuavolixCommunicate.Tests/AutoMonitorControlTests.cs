@@ -38,7 +38,7 @@ namespace Quavolix.Communicate.Tests
             }
             string port = new SqlConnectionStringBuilder(ConnectionString).DataSource.Split(',')[1];
             string stub = Path.Combine(root, "stubs", "SqlServerStub", "bin", Configuration, "net10.0", "SqlServerStub.dll");
-            string schema = Path.Combine(root, "001_QuavolixCommunicateAutoMonitorCo", "cmd_task.sql");
+            string schema = Path.Combine(root, "Quavolix.Communicate.AutoMonitorControl", "cmd_task.sql");
             _Stub = Process.Start(new ProcessStartInfo("dotnet", string.Format("\"{0}\" --port {1} --db \"{2}\" --schema \"{3}\"", stub, port, _Database, schema))
             {
                 UseShellExecute = false,
