@@ -86,8 +86,7 @@ namespace Quavolix.Communicate.AutoMonitorControl
             }
             catch (Exception ex)
             {
-                string str = ex.Message + "  " + ex.StackTrace;
-                ExceptionLogger.Write(str);
+                ExceptionLogger.Write(ex.Message + "  " + ex.StackTrace);
             }
         }
         /// <summary>

@@ -30,8 +30,7 @@ namespace Quavolix.Communicate.AutoMonitorControl
                 }
                 catch (Exception ex)
                 {
-                    string str = ex.Message + "  " + ex.StackTrace;
-                    ExceptionLogger.Write(str);
+                    ExceptionLogger.Write(ex.Message + "  " + ex.StackTrace);
                 }
                 Thread.Sleep(10000);
             }

@@ -93,16 +93,13 @@ namespace Quavolix.Communicate.AutoMonitorControl
                 {
                     con.Open();
                 }
-                string sql = string.Empty;
                 // Pending means a null or 0 TaskStatus with a non-empty ip and port, at most 50
                 // rows, newest first.
-                sql = @"select  top 50 [id],[mn],[cmd_number],[cmd_text],[TaskStatus],[task_rtn],[ip],[port],[updated_time]
+                string sql = @"select  top 50 [id],[mn],[cmd_number],[cmd_text],[TaskStatus],[task_rtn],[ip],[port],[updated_time]
                                 from [manage].[cmd_task] where isnull([TaskStatus],0)=0 and LEN(ip)>0 and LEN(port)>0  order by [updated_time] desc";
                 cmd = new SqlCommand(sql, con);
-                List<RmtCtrlCmdTskListEntity> list = null;
                 reader = cmd.ExecuteReader();
-                list = GetEntityListFrom(reader);
-                return list;
+                return GetEntityListFrom(reader);
             }
             finally
             {

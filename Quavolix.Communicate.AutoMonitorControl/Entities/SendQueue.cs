@@ -48,7 +48,7 @@ namespace Quavolix.Communicate.AutoMonitorControl.Entities
         /// <summary>
         /// 收包缓存，未收完整的包留待下次收包拼接
         /// </summary>
-        private ByteBuffer bonBuff = new ByteBuffer(8192);
+        private ByteBuffer packetBuffer = new ByteBuffer(8192);
 
         /// <summary>
         /// 定时器
@@ -122,7 +122,7 @@ namespace Quavolix.Communicate.AutoMonitorControl.Entities
                 //创建队列
                 ProcessQueue = new Queue<ProcessPackage>();
                 // Created disabled; DoSend arms it after its first run.
-                _Calculagraph = new System.Threading.Timer(DoSend, null, System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
+                _Calculagraph = new Timer(DoSend, null, Timeout.Infinite, Timeout.Infinite);
             }
             catch (Exception)
             {
@@ -171,23 +171,23 @@ namespace Quavolix.Communicate.AutoMonitorControl.Entities
         /// <param name="package"></param>
         private void OnRecievePackage(byte[] package)
         {
-            StringBuffer strBuff;
-            bonBuff.Append(package, 0, package.Length);
+            StringBuffer originalPackages;
+            packetBuffer.Append(package, 0, package.Length);
             // Splits the received bytes into complete packets; a packet cut between two reads stays
-            // in bonBuff until the next read completes it.
-            StringBuffer pacetList = PackageTool.GetPacketsFromDatagram(bonBuff, out strBuff);
+            // in packetBuffer until the next read completes it.
+            StringBuffer packetList = PackageTool.GetPacketsFromDatagram(packetBuffer, out originalPackages);
             // Entries come in pairs, the data then its frame; each reply is handled once, from its data.
-            for (int i = 0; i < pacetList.Count; i += 2)
+            for (int i = 0; i < packetList.Count; i += 2)
             {
-                ISession cvtSession = ProtocolTool.ParsSessionFromPacket(pacetList[i]);
-                AutoMonitorControlBizlogic.DealPackage(cvtSession);
+                ISession session = ProtocolTool.ParsSessionFromPacket(packetList[i]);
+                AutoMonitorControlBizlogic.DealPackage(session);
                 // A 9011 reply with QnRtn "1" keeps the command at the head so the next 9012 or
                 // 9013 reply can end it.
-                if (cvtSession.CN == "9011" && cvtSession.QnRtn == "1")
+                if (session.CN == "9011" && session.QnRtn == "1")
                 {
                     continue;
                 }
-                if (cvtSession.CN == "9011" || cvtSession.CN == "9012" || cvtSession.CN == "9013")//处理状态和响应，需要从处理队列中移除指令
+                if (session.CN == "9011" || session.CN == "9012" || session.CN == "9013")//处理状态和响应，需要从处理队列中移除指令
                 {
                     try
                     {
@@ -196,7 +196,7 @@ namespace Quavolix.Communicate.AutoMonitorControl.Entities
                             ProcessPackage firstpacketinqueue = ProcessQueue.Peek();//从缓存中获取此条数据
                             // Only the head can be removed; a reply matching a later QN leaves the
                             // queue unchanged.
-                            if (firstpacketinqueue.session.QN == cvtSession.QN)//只能peek和dequeue
+                            if (firstpacketinqueue.session.QN == session.QN)//只能peek和dequeue
                             {
                                 ProcessQueue.Dequeue();
                             }
@@ -218,7 +218,7 @@ namespace Quavolix.Communicate.AutoMonitorControl.Entities
             lock (ProcessQueue)
             {
                 // Stops the timer while the body runs so ticks do not overlap.
-                _Calculagraph.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
+                _Calculagraph.Change(Timeout.Infinite, Timeout.Infinite);
                 if (ProcessQueue.Count > 0)
                 {
                     ProcessPackage processPackage = ProcessQueue.Peek();//不需要DeQueue队列，等待远程机器响应后由下层对象移除
@@ -270,13 +270,12 @@ namespace Quavolix.Communicate.AutoMonitorControl.Entities
         /// <summary>
         /// 队列里面的数据是一个公共的事，暂时没有考虑情况，如果队首是9011，且一直超时怎么办
         /// </summary>
-        /// <param name="s"></param>
-        public void PushQueue(ISession s)
+        /// <param name="session"></param>
+        public void PushQueue(ISession session)
         {
-            string sendPacket = PackageTool.PackDatagramOfPacket(s.DatagramCurrent);
             lock (ProcessQueue)
             {
-                ProcessQueue.Enqueue(new ProcessPackage(s));
+                ProcessQueue.Enqueue(new ProcessPackage(session));
             }
             // Runs a send pass at once instead of waiting for the timer.
             DoSend(null);

@@ -59,8 +59,7 @@ namespace Quavolix.Communicate.AutoMonitorControl.LinkManger
             }
             catch (Exception ex)
             {
-                string str = ex.Message + "  " + ex.StackTrace;
-                ExceptionLogger.Write(str);
+                ExceptionLogger.Write(ex.Message + "  " + ex.StackTrace);
             }
         }
 
