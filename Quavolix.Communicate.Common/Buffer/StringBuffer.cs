@@ -85,12 +85,11 @@ namespace Quavolix.Communicate.Common.Buffer
         {
             lock (_SyncRoot)
             {
-                string data = null;
                 if (Count <= 0)
                 {
                     return string.Empty;
                 }
-                data = _Data[--Count];
+                string data = _Data[--Count];
                 // Clearing the slot drops the reference so the popped string can be collected.
                 _Data[Count] = null;
                 return data;
@@ -149,9 +148,9 @@ namespace Quavolix.Communicate.Common.Buffer
             try
             {
                 // The copy starts at 8 and grows by doubling as Push needs.
-                StringBuffer dataT = new StringBuffer(8);
-                dataT.Push(this);
-                return dataT;
+                StringBuffer clone = new StringBuffer(8);
+                clone.Push(this);
+                return clone;
             }
             catch (Exception)
             {

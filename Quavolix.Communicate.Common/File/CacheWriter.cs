@@ -30,7 +30,7 @@ namespace Quavolix.Communicate.Common.File
                         // lines.
                         if (data[i] != null)
                         {
-                            sw.WriteLine(data[i].ToString());
+                            sw.WriteLine(data[i]);
                         }
                     }
                     // The buffer is emptied only after every line has been written, so a write
