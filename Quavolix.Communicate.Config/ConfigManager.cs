@@ -165,16 +165,16 @@ namespace Quavolix.Communicate.Config
         }
 
         /// <summary>
-        /// lecture is matched against the SessionSource key used when building CommandDict.
+        /// sessionSource is matched against the SessionSource key used when building CommandDict.
         /// </summary>
-        public static Command GetCommand(string lecture,string cn)
+        public static Command GetCommand(string sessionSource,string cn)
         {
             // Returns null when command.xml did not load or either key is missing.
-            if (_CommandConfig == null || !_CommandConfig.CommandDict.ContainsKey(lecture) || !_CommandConfig.CommandDict[lecture].ContainsKey(cn))
+            if (_CommandConfig == null || !_CommandConfig.CommandDict.ContainsKey(sessionSource) || !_CommandConfig.CommandDict[sessionSource].ContainsKey(cn))
             {
                 return null;
             }
-            return _CommandConfig.CommandDict[lecture][cn];
+            return _CommandConfig.CommandDict[sessionSource][cn];
         }
 
         public static CommandConfig GetCommandConfig()

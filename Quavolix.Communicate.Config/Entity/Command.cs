@@ -102,9 +102,9 @@ namespace Quavolix.Communicate.Config.Entity
                 if (!string.IsNullOrEmpty(value))
                     lists.AddRange(value.Split(new string[] { ",", }, StringSplitOptions.RemoveEmptyEntries));
                 _DataFormat = string.Empty;
-                for (int lo = 0; lo < lists.Count; lo++)
+                for (int i = 0; i < lists.Count; i++)
                 {
-                    _DataFormat += string.Format("{{{0}}}{1}", lo, ",");
+                    _DataFormat += string.Format("{{{0}}}{1}", i, ",");
                 }
                 if (_DataFormat != null && _DataFormat.Length > 0)
                 {
@@ -136,10 +136,10 @@ namespace Quavolix.Communicate.Config.Entity
         {
             Dictionary<string, string> dict = new Dictionary<string, string>();
             // Empty if DataFormat was never assigned.
-            for (int lo = 0; lo < DataFormatList.Count; lo++)
+            for (int i = 0; i < DataFormatList.Count; i++)
             {
                 // A repeated name in DataFormat makes Add throw ArgumentException.
-                dict.Add(DataFormatList[lo], string.Empty);
+                dict.Add(DataFormatList[i], string.Empty);
             }
             return dict;
         }
