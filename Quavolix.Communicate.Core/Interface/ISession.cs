@@ -61,9 +61,9 @@ namespace Quavolix.Communicate.Core.Interface
         string ExeRtn { get; set; }
 
         /// <summary>
-        /// 内容描述
+        /// 会话来源
         /// </summary>
-        string SessionLecture { get; set; }
+        string SessionSource { get; set; }
 
         /// <summary>
         /// 当前通信数据报文

@@ -76,7 +76,7 @@ namespace Quavolix.Communicate.Tests
         private static ISession Request(string packet)
         {
             ISession session = ProtocolTool.ParsSessionFromPacket(packet);
-            session.SessionLecture = BaseServer.Client;
+            session.SessionSource = BaseServer.Client;
             return session;
         }
     }

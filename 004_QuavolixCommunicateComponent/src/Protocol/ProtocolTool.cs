@@ -80,7 +80,7 @@ namespace Quavolix.Communicate.Component.Protocol
 
         
         /// <summary>
-        /// 将报文解析到会话中，当前会话用SessionLecture方法检测
+        /// 将报文解析到会话中，当前会话用SessionSource方法检测
         /// </summary>
         public static ISession ParsSessionFromPacket(string packet)
         {
@@ -221,9 +221,9 @@ namespace Quavolix.Communicate.Component.Protocol
         {
             Dgi dgi = DgiManager.GetDgi(session.MN);//从online获取
 
-            // Whether this lookup throws or returns null for an unknown lecture or CN depends on
+            // Whether this lookup throws or returns null for an unknown source or CN depends on
             // the CommandDict indexers.
-            Command command = _Command.CommandDict[session.SessionLecture][session.CN];
+            Command command = _Command.CommandDict[session.SessionSource][session.CN];
             if (command == null)//没有找到对应的命令
                 return string.Empty;
 

@@ -29,7 +29,7 @@ namespace Quavolix.Communicate.Component.Protocol
         {
             ISession session = ProtocolTool.ParsSessionFromPacket(packageEntity.Datagram);
             session.DatagramCurrent = packageEntity.Datagram;
-            session.SessionLecture = serverIdentity;
+            session.SessionSource = serverIdentity;
             // Relayed packets carry device commands, so they are looked up under the Equip
             // configuration.
             if (serverIdentity == BaseServer.Transmit)
@@ -38,7 +38,7 @@ namespace Quavolix.Communicate.Component.Protocol
             }
             else
             {
-                session.Command = ConfigManager.GetCommand(session.SessionLecture, session.CN);
+                session.Command = ConfigManager.GetCommand(session.SessionSource, session.CN);
             }
 
 

@@ -31,7 +31,7 @@ namespace Quavolix.Communicate.Component.Session
         public int PNUM { get; set; }
         public string QnRtn { get; set; }
         public string ExeRtn { get; set; }
-        public string SessionLecture { get; set; }
+        public string SessionSource { get; set; }
         public string DatagramCurrent { get; set; }
         public string PW { get; set; }
         public bool FlagA { get; set; }
@@ -94,12 +94,12 @@ namespace Quavolix.Communicate.Component.Session
         public void Interaction(ISession session)
         {
             // A Notice answers the action at the head of the queue for the session's own
-            // SessionLecture. It sets the result that DoSessionActionQueue acts on at the next
-            // pass. A lecture without a queue has nothing to answer.
+            // SessionSource. It sets the result that DoSessionActionQueue acts on at the next
+            // pass. A source without a queue has nothing to answer.
             if (session != null && session.CN == "Notice")
             {
                 Queue<BaseAction> saQueue;
-                this._ChannelAction.TryGetValue(session.SessionLecture, out saQueue);
+                this._ChannelAction.TryGetValue(session.SessionSource, out saQueue);
                 BaseAction action = null;
                 if (saQueue != null && saQueue.Count > 0)
                 {
@@ -236,7 +236,7 @@ namespace Quavolix.Communicate.Component.Session
             {
                 if (action.ActionType == "Communicate")
                 {
-                    if (action.ActionSession.SessionLecture == "Client")
+                    if (action.ActionSession.SessionSource == "Client")
                     {
                         if (!this._ChannelAction.ContainsKey("Equip"))
                         {
@@ -253,7 +253,7 @@ namespace Quavolix.Communicate.Component.Session
                             saQueue.Enqueue(action);
                         }
                     }
-                    if (action.ActionSession.SessionLecture == "Equip")
+                    if (action.ActionSession.SessionSource == "Equip")
                     {
                         if (!this._ChannelAction.ContainsKey("Client"))
                         {
@@ -269,12 +269,12 @@ namespace Quavolix.Communicate.Component.Session
                 }
                 if (action.ActionType == "Respond")
                 {
-                    if (!this._ChannelAction.ContainsKey(action.ActionSession.SessionLecture))
+                    if (!this._ChannelAction.ContainsKey(action.ActionSession.SessionSource))
                     {
                         Queue<BaseAction> acQueue = new Queue<BaseAction>();
-                        this._ChannelAction.TryAdd(action.ActionSession.SessionLecture, acQueue);
+                        this._ChannelAction.TryAdd(action.ActionSession.SessionSource, acQueue);
                     }
-                    Queue<BaseAction> saQueue = this._ChannelAction[action.ActionSession.SessionLecture];
+                    Queue<BaseAction> saQueue = this._ChannelAction[action.ActionSession.SessionSource];
                     lock (saQueue)
                     {
                         saQueue.Enqueue(action);//如果不是这样干的话，处理会话（Peek）的时候会取出的偏差不是我们想的那样
@@ -317,7 +317,7 @@ namespace Quavolix.Communicate.Component.Session
             }
         }
 
-        private void DoSessionActionQueue(Queue<BaseAction> saQueue, string lecture)
+        private void DoSessionActionQueue(Queue<BaseAction> saQueue, string target)
         {
             if (saQueue == null || saQueue.Count == 0)
             {
@@ -341,7 +341,7 @@ namespace Quavolix.Communicate.Component.Session
                     {
                     }
                 }
-                this.DoSessionActionQueue(saQueue, lecture);
+                this.DoSessionActionQueue(saQueue, target);
             }
             else
             {
@@ -375,12 +375,12 @@ namespace Quavolix.Communicate.Component.Session
                     if (action.ResendTimes > 0 && !(action.OvertimeResend && action.ResendTimes <= _ServerConfig.ResendCount))
                     {
                         action.DoActionResult = 2;
-                        this.DoSessionActionQueue(saQueue, lecture);
+                        this.DoSessionActionQueue(saQueue, target);
                         return;
                     }
                     action.doActionTime = DateTime.Now;
                     action.ResendTimes++;
-                    this.TriggerSendSession(action.ActionSession, lecture);
+                    this.TriggerSendSession(action.ActionSession, target);
                 }
             }
         }
