@@ -6,5 +6,5 @@ namespace Quavolix.Communicate.Core.Event
     /// 捕捉上位机报文代理
     /// </summary>
     /// <param name="originalPackages">原始报文</param>
-    public delegate void OriginalPackagesCatchEvent(string serverIdentity, string dGIidentity, string PackageType, StringBuffer originalPackages);
+    public delegate void OriginalPackagesCatchEvent(string serverIdentity, string dgiIdentity, string packageType, StringBuffer originalPackages);
 }
