@@ -114,15 +114,15 @@ namespace Quavolix.Communicate.Component.Session
                 // else ends the action.
                 if ((session.QnRtn == "1") && action.WaitforOvertime)
                 {
-                    action.DoActionResult = 1;
+                    action.DoActionResult = DoActionState.DoAction_SuccessAndWait;
                 }
                 else if ((session.QnRtn != "1") && action.OvertimeResend && action.ResendTimes <= _ServerConfig.ResendCount)
                 {
-                    action.DoActionResult = 0;
+                    action.DoActionResult = DoActionState.DoAction_Failure;
                 }
                 else
                 {
-                    action.DoActionResult = 2;
+                    action.DoActionResult = DoActionState.DoAction_Finish;
                 }
                 // The Notice is used up here. The queues are not walked now; the timer tick picks
                 // up the changed result.
@@ -157,54 +157,49 @@ namespace Quavolix.Communicate.Component.Session
                     {
                         if (this.PNUM > 0 && session.FlagD && session.PNUM > 0)
                         {
-                            string ddoo;
                             // Keys already present keep their first value, so a repeated packet
                             // never overwrites earlier data. An entry whose pollutant key is empty
                             // is skipped.
                             foreach (string key in session.SessionData.PolValues.Keys)
                             {
-                                ddoo = key;
-                                if (ddoo != string.Empty)
+                                if (key != string.Empty)
                                 {
-                                    if (this.SessionData.PolValues.ContainsKey(ddoo))
+                                    if (this.SessionData.PolValues.ContainsKey(key))
                                     {
-                                        foreach (string key2 in session.SessionData.PolValues[ddoo].Keys)
+                                        foreach (string item in session.SessionData.PolValues[key].Keys)
                                         {
-                                            string xxoo = key2;
-                                            if (this.SessionData.PolValues[ddoo].ContainsKey(xxoo))
+                                            if (this.SessionData.PolValues[key].ContainsKey(item))
                                             {
                                                 continue;
                                             }
-                                            this.SessionData.PolValues[ddoo].Add(xxoo, session.SessionData.PolValues[ddoo][xxoo]);
+                                            this.SessionData.PolValues[key].Add(item, session.SessionData.PolValues[key][item]);
                                             continue;
                                         }
                                         continue;
                                     }
-                                    this.SessionData.PolValues.Add(ddoo, session.SessionData.PolValues[ddoo]);
+                                    this.SessionData.PolValues.Add(key, session.SessionData.PolValues[key]);
                                 }
                             }
                             // Parameter values merge by the same first-value-wins rule, but here
                             // empty keys are not filtered out.
                             foreach (string key in session.SessionData.ParValues.Keys)
                             {
-                                ddoo = key;
-                                if (this.SessionData.ParValues.ContainsKey(ddoo))
+                                if (this.SessionData.ParValues.ContainsKey(key))
                                 {
-                                    foreach (string key2 in session.SessionData.ParValues[ddoo].Keys)
+                                    foreach (string item in session.SessionData.ParValues[key].Keys)
                                     {
-                                        string xxoo = key2;
-                                        if (this.SessionData.ParValues[ddoo].ContainsKey(xxoo))
+                                        if (this.SessionData.ParValues[key].ContainsKey(item))
                                         {
                                             continue;
                                         }
-                                        this.SessionData.ParValues[ddoo].Add(xxoo, session.SessionData.ParValues[ddoo][xxoo]);
+                                        this.SessionData.ParValues[key].Add(item, session.SessionData.ParValues[key][item]);
                                         continue;
                                     }
                                     continue;
                                 }
                                 else
                                 {
-                                    this.SessionData.ParValues.Add(ddoo, session.SessionData.ParValues[ddoo]);
+                                    this.SessionData.ParValues.Add(key, session.SessionData.ParValues[key]);
                                 }
                             }
                             this.PNUMLastTime = DateTime.Now;
@@ -326,9 +321,9 @@ namespace Quavolix.Communicate.Component.Session
             // Only the head of each queue is examined. Later actions wait until the head is
             // removed, which keeps each channel strictly in order.
             BaseAction action = saQueue.Peek();
-            // Result 2 is final: dispose and drop the head, then recurse so the next action in the
-            // queue is handled on the same pass.
-            if (action.DoActionResult == 2)
+            // DoAction_Finish is final: dispose and drop the head, then recurse so the next action
+            // in the queue is handled on the same pass.
+            if (action.DoActionResult == DoActionState.DoAction_Finish)
             {
                 action.Dispose();
                 lock (saQueue)
@@ -337,7 +332,7 @@ namespace Quavolix.Communicate.Component.Session
                     {
                         saQueue.Dequeue();
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
                     }
                 }
@@ -345,9 +340,9 @@ namespace Quavolix.Communicate.Component.Session
             }
             else
             {
-                // Result 1 means the action is waiting for a reply. It is dropped only after
-                // Overtime seconds have passed; before that, the queue is left untouched.
-                if (action.DoActionResult == 1)
+                // DoAction_SuccessAndWait means the action is waiting for a reply. It is dropped only
+                // after Overtime seconds have passed; before that, the queue is left untouched.
+                if (action.DoActionResult == DoActionState.DoAction_SuccessAndWait)
                 {
                     if ((DateTime.Now - action.doActionTime).TotalSeconds > _ServerConfig.Overtime)
                     {
@@ -357,7 +352,7 @@ namespace Quavolix.Communicate.Component.Session
                             {
                                 saQueue.Dequeue();
                             }
-                            catch (Exception ex)
+                            catch (Exception)
                             {
                             }
                         }
@@ -367,14 +362,15 @@ namespace Quavolix.Communicate.Component.Session
                         return;
                     }
                 }
-                // Result -1 or 0 means the action must be sent, or sent again. The send time and
-                // resend count are stamped before raising SendSession. A sent action that got no
-                // Notice back is resent by the same rule as a failed one, then dropped.
-                if (action.DoActionResult == -1 || action.DoActionResult == 0)
+                // DoAction_UnExecuted or DoAction_Failure means the action must be sent, or sent
+                // again. The send time and resend count are stamped before raising SendSession. A
+                // sent action that got no Notice back is resent by the same rule as a failed one,
+                // then dropped.
+                if (action.DoActionResult == DoActionState.DoAction_UnExecuted || action.DoActionResult == DoActionState.DoAction_Failure)
                 {
                     if (action.ResendTimes > 0 && !(action.OvertimeResend && action.ResendTimes <= _ServerConfig.ResendCount))
                     {
-                        action.DoActionResult = 2;
+                        action.DoActionResult = DoActionState.DoAction_Finish;
                         this.DoSessionActionQueue(saQueue, target);
                         return;
                     }
