@@ -29,21 +29,21 @@ namespace Quavolix.Communicate.Component.Link
 		{
 			try
 			{
-				StringBuffer _OriginalPackages;
-				StringBuffer packetsFromDatagram = PackageTool.GetPacketsFromDatagram(socketLink.DataBuffer, out _OriginalPackages);
-				string text = string.Empty;
+				StringBuffer originalPackages;
+				StringBuffer packetsFromDatagram = PackageTool.GetPacketsFromDatagram(socketLink.DataBuffer, out originalPackages);
+				string identity = string.Empty;
 				if (packetsFromDatagram.Count > 0)
 				{
-					text = ProtocolTool.GetPacketIdentity(packetsFromDatagram[0]);
+					identity = ProtocolTool.GetPacketIdentity(packetsFromDatagram[0]);
 				}
-				if (_OriginalPackages != null)
+				if (originalPackages != null)
 				{
-					TriggerOriginalPackagesCatch(ServerIdentity, text, PackageType.Recived, _OriginalPackages);
+					TriggerOriginalPackagesCatch(ServerIdentity, identity, PackageType.Recived, originalPackages);
 				}
-				if (!string.IsNullOrEmpty(text))
+				if (!string.IsNullOrEmpty(identity))
 				{
-					socketLink.Identity = text;
-					RegistLink(text, socketLink.ConnectSocket);
+					socketLink.Identity = identity;
+					RegistLink(identity, socketLink.ConnectSocket);
 				}
 				for (int i = 0; i < packetsFromDatagram.Count; i++)
 				{
@@ -51,7 +51,7 @@ namespace Quavolix.Communicate.Component.Link
 					{
 						Datagram = packetsFromDatagram[i],
 						Packet = packetsFromDatagram[++i],
-						MN = text
+						MN = identity
 					};
 					TriggerRecievePacket(ServerIdentity, packageEntity);
 				}
@@ -82,65 +82,64 @@ namespace Quavolix.Communicate.Component.Link
 
 		public virtual void OnRecievePacket(string target, PackageEntity packageEntity)
 		{
-			if (!(target != ServerIdentity))
+			if (target == ServerIdentity)
 			{
 				StringBuffer stringBuffer = new StringBuffer(2);
-				string mN = packageEntity.MN;
-				PackageEntity packageEntity2 = null;
-				Socket socket = FindLink(mN);
+				PackageEntity notice = null;
+				Socket socket = FindLink(packageEntity.MN);
 				if (socket == null)
 				{
-					packageEntity2 = new PackageEntity
+					notice = new PackageEntity
 					{
-						Datagram = ProtocolTool.Notice("L", mN, packageEntity.QN),
+						Datagram = ProtocolTool.Notice(ProtocolTool.Notice_Lose, packageEntity.MN, packageEntity.QN),
 						MN = packageEntity.MN
 					};
-					TriggerRecievePacket(ServerIdentity, packageEntity2);
+					TriggerRecievePacket(ServerIdentity, notice);
 				}
 				else if (packageEntity.Datagram.Contains("PolId=,") || packageEntity.Datagram.Contains("PolId=;") || packageEntity.Datagram.Contains("PolId=&"))
 				{
 					TriggerRecievePacket(ServerIdentity, new PackageEntity
 					{
-						Datagram = ProtocolTool.Notice(ProtocolTool.Notice_LossPoll, mN, packageEntity.QN),
+						Datagram = ProtocolTool.Notice(ProtocolTool.Notice_LossPoll, packageEntity.MN, packageEntity.QN),
 						MN = packageEntity.MN
 					});
-					packageEntity2 = new PackageEntity
+					notice = new PackageEntity
 					{
 						Datagram = ProtocolTool.NoticeLossPoll(packageEntity.MN, packageEntity.QN),
 						MN = packageEntity.MN,
 						QN = packageEntity.QN
 					};
-					TriggerRecievePacket(ServerIdentity, packageEntity2);
+					TriggerRecievePacket(ServerIdentity, notice);
 				}
 				else
 				{
-					string text = PackageTool.PackDatagramOfPacket(packageEntity.Datagram);
-					byte[] bytes = Encoding.UTF8.GetBytes(text);
+					string packet = PackageTool.PackDatagramOfPacket(packageEntity.Datagram);
+					byte[] bytes = Encoding.UTF8.GetBytes(packet);
 					try
 					{
-						stringBuffer.Push("send:" + text);
+						stringBuffer.Push("send:" + packet);
 						socket.Send(bytes, 0, bytes.Length, SocketFlags.None);
 						if (stringBuffer != null)
 						{
-							TriggerOriginalPackagesCatch(ServerIdentity, mN, PackageType.Send, stringBuffer);
+							TriggerOriginalPackagesCatch(ServerIdentity, packageEntity.MN, PackageType.Send, stringBuffer);
 						}
 					}
 					catch (Exception)
 					{
-						packageEntity2 = new PackageEntity
+						notice = new PackageEntity
 						{
-							Datagram = ProtocolTool.Notice("F", mN, packageEntity.QN),
+							Datagram = ProtocolTool.Notice(ProtocolTool.Notice_Failure, packageEntity.MN, packageEntity.QN),
 							MN = packageEntity.MN
 						};
-						TriggerRecievePacket(ServerIdentity, packageEntity2);
+						TriggerRecievePacket(ServerIdentity, notice);
 						return;
 					}
-					packageEntity2 = new PackageEntity
+					notice = new PackageEntity
 					{
-						Datagram = ProtocolTool.Notice("1", mN, packageEntity.QN),
+						Datagram = ProtocolTool.Notice(ProtocolTool.Notice_Success, packageEntity.MN, packageEntity.QN),
 						MN = packageEntity.MN
 					};
-					TriggerRecievePacket(ServerIdentity, packageEntity2);
+					TriggerRecievePacket(ServerIdentity, notice);
 				}
 			}
 		}
@@ -179,25 +178,21 @@ namespace Quavolix.Communicate.Component.Link
 			PacketEvent recievePacket = RecievePacket;
 			if (recievePacket != null)
 			{
-				Delegate[] invocationList = recievePacket.GetInvocationList();
-				foreach (Delegate @delegate in invocationList)
+				foreach (PacketEvent handler in recievePacket.GetInvocationList())
 				{
-					PacketEvent packetEvent = (PacketEvent)@delegate;
-					packetEvent.BeginInvoke(serverIdentity, packageEntity, null, null);
+					handler.BeginInvoke(serverIdentity, packageEntity, null, null);
 				}
 			}
 		}
 
-		protected void TriggerOriginalPackagesCatch(string serverIdentity, string identity, string packageType, StringBuffer _OriginalPackages)
+		protected void TriggerOriginalPackagesCatch(string serverIdentity, string identity, string packageType, StringBuffer originalPackages)
 		{
 			OriginalPackagesCatchEvent originalPackagesCatch = OriginalPackagesCatch;
 			if (originalPackagesCatch != null)
 			{
-				Delegate[] invocationList = originalPackagesCatch.GetInvocationList();
-				foreach (Delegate @delegate in invocationList)
+				foreach (OriginalPackagesCatchEvent handler in originalPackagesCatch.GetInvocationList())
 				{
-					OriginalPackagesCatchEvent originalPackagesCatchEvent = (OriginalPackagesCatchEvent)@delegate;
-					originalPackagesCatchEvent.BeginInvoke(serverIdentity, identity, packageType, _OriginalPackages, null, null);
+					handler.BeginInvoke(serverIdentity, identity, packageType, originalPackages, null, null);
 				}
 			}
 		}

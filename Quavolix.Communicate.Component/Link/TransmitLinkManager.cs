@@ -12,12 +12,12 @@ namespace Quavolix.Communicate.Component.Link
 
 		public override void OnRecieveLink(SocketLinkToken socketLink)
 		{
-			StringBuffer _OriginalPackages;
-			StringBuffer packetsFromDatagram = PackageTool.GetPacketsFromDatagram(socketLink.DataBuffer, out _OriginalPackages);
-			string text = string.Empty;
+			StringBuffer originalPackages;
+			StringBuffer packetsFromDatagram = PackageTool.GetPacketsFromDatagram(socketLink.DataBuffer, out originalPackages);
+			string identity = string.Empty;
 			if (packetsFromDatagram.Count > 0)
 			{
-				text = ProtocolTool.GetPacketIdentity(packetsFromDatagram[0]);
+				identity = ProtocolTool.GetPacketIdentity(packetsFromDatagram[0]);
 			}
 			for (int i = 0; i < packetsFromDatagram.Count; i++)
 			{
@@ -25,13 +25,13 @@ namespace Quavolix.Communicate.Component.Link
 				{
 					Datagram = packetsFromDatagram[i],
 					Packet = packetsFromDatagram[++i],
-					MN = text
+					MN = identity
 				};
 				TriggerRecievePacket(ServerIdentity, packageEntity);
 			}
-			if (_OriginalPackages != null)
+			if (originalPackages != null)
 			{
-				TriggerOriginalPackagesCatch(ServerIdentity, text, PackageType.Recived, _OriginalPackages);
+				TriggerOriginalPackagesCatch(ServerIdentity, identity, PackageType.Recived, originalPackages);
 			}
 		}
 
