@@ -45,46 +45,29 @@ namespace Quavolix.Communicate.Component.Data
 
 		public void Push(StringBuffer data)
 		{
-			try
+			lock (_SyncRoot)
 			{
-				Monitor.Enter(_SyncRoot);
 				if (_Cache.Count + data.Count >= _Cache.Capacity)
 				{
 					Save();
 				}
 				_Cache.Push(data);
 			}
-			finally
-			{
-				Monitor.Exit(_SyncRoot);
-			}
 		}
 
 		private void CalculagraphCallBack(object stateInfo)
 		{
-			try
+			lock (_SyncRoot)
 			{
-				Monitor.Enter(_SyncRoot);
 				Save();
-			}
-			finally
-			{
-				Monitor.Exit(_SyncRoot);
 			}
 		}
 
 		public void Save()
 		{
-			StringBuffer cache = _Cache;
-			Action<StringBuffer> action = _Save;
-			try
+			lock (_SyncRoot)
 			{
-				Monitor.Enter(_SyncRoot);
-				action(cache);
-			}
-			finally
-			{
-				Monitor.Exit(_SyncRoot);
+				_Save(_Cache);
 			}
 		}
 
@@ -143,7 +126,7 @@ namespace Quavolix.Communicate.Component.Data
 			}
 			try
 			{
-				_Calculagraph.Change(-1, -1);
+				_Calculagraph.Change(Timeout.Infinite, Timeout.Infinite);
 				_Calculagraph.Dispose();
 				_Calculagraph = null;
 			}

@@ -26,8 +26,8 @@ namespace Quavolix.Communicate.Component.Data
 
 		public void OnRecieveData(ISession session)
 		{
-			StringBuffer sB = FormatData(session);
-			if (sB == null)
+			StringBuffer stringBuffer = FormatData(session);
+			if (stringBuffer == null)
 			{
 				return;
 			}
@@ -40,7 +40,7 @@ namespace Quavolix.Communicate.Component.Data
 					CN = session.CN
 				});
 			}
-			_DataCache[key].Push(sB);
+			_DataCache[key].Push(stringBuffer);
 		}
 
 		private static string Convert(string dfItem, string value)
@@ -77,7 +77,7 @@ namespace Quavolix.Communicate.Component.Data
 					continue;
 				}
 				Pollutant pollutant = ConfigManager.GetPollutant(key);
-				DataValue<List<string>> dataValue2 = session.SessionData.PolValues[key];
+				DataValue<List<string>> polValue = session.SessionData.PolValues[key];
 				for (int i = 0; i < command.DataFormatList.Count; i++)
 				{
 					string str = command.DataFormatList[i];
@@ -86,11 +86,11 @@ namespace Quavolix.Communicate.Component.Data
 					{
 						dataTemplate[str] = ((pollutant == null) ? key : pollutant.BaseCode);
 					}
-					else if (dataValue2.ContainsKey(str) && dataValue2[str].Count > 0)
+					else if (polValue.ContainsKey(str) && polValue[str].Count > 0)
 					{
-						dataTemplate[str] = Convert(str, dataValue2[str][0]);
+						dataTemplate[str] = Convert(str, polValue[str][0]);
 					}
-					else if (!(str == "Flag"))
+					else if (str != "Flag")
 					{
 						if (!dataValue.ContainsKey(str) || dataValue[str].Count <= 0)
 						{
@@ -117,43 +117,40 @@ namespace Quavolix.Communicate.Component.Data
 						}
 					}
 				}
-				string value = string.Format(command.DataFormat, dataTemplate.Values.ToArray());
-				stringBuffer.Push(value);
+				stringBuffer.Push(string.Format(command.DataFormat, dataTemplate.Values.ToArray()));
 			}
-			foreach (string key2 in session.SessionData.ParValues.Keys)
+			foreach (string pol in session.SessionData.ParValues.Keys)
 			{
-				string pol = key2;
-				Pollutant pollutant2 = null;
+				Pollutant pollutant = null;
 				if (session.SessionData.PolValues[pol].ContainsKey(PolId))
 				{
-					pollutant2 = ConfigManager.GetPollutant(session.SessionData.PolValues[pol][PolId][0]);
+					pollutant = ConfigManager.GetPollutant(session.SessionData.PolValues[pol][PolId][0]);
 				}
-				DataValue<List<string>> dataValue3 = session.SessionData.ParValues[pol];
-				foreach (string key3 in session.SessionData.ParValues[pol].Keys)
+				DataValue<List<string>> parValue = session.SessionData.ParValues[pol];
+				foreach (string par in parValue.Keys)
 				{
-					for (int j = 0; j < command.DataFormatList.Count; j++)
+					for (int i = 0; i < command.DataFormatList.Count; i++)
 					{
-						string str2 = command.DataFormatList[j];
-						dataTemplate[str2] = string.Empty;
-						if (str2 == PolId)
+						string str = command.DataFormatList[i];
+						dataTemplate[str] = string.Empty;
+						if (str == PolId)
 						{
-							dataTemplate[str2] = ((pollutant2 == null) ? pol : pollutant2.BaseCode);
+							dataTemplate[str] = ((pollutant == null) ? pol : pollutant.BaseCode);
 						}
-						else if (str2 == PolKeyword)
+						else if (str == PolKeyword)
 						{
-							dataTemplate[str2] = key3;
+							dataTemplate[str] = par;
 						}
-						else if (dataValue.ContainsKey(str2) && dataValue[str2].Count > 0)
+						else if (dataValue.ContainsKey(str) && dataValue[str].Count > 0)
 						{
-							dataTemplate[str2] = Convert(str2, dataValue[str2][0]);
+							dataTemplate[str] = Convert(str, dataValue[str][0]);
 						}
 						else
 						{
-							dataTemplate[str2] = Convert(str2, dataValue3[key3][0]);
+							dataTemplate[str] = Convert(str, parValue[par][0]);
 						}
 					}
-					string value2 = string.Format(command.DataFormat, dataTemplate.Values.ToArray());
-					stringBuffer.Push(value2);
+					stringBuffer.Push(string.Format(command.DataFormat, dataTemplate.Values.ToArray()));
 				}
 			}
 			return stringBuffer;
