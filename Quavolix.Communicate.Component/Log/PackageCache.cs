@@ -186,7 +186,7 @@ namespace Quavolix.Communicate.Component.Log
                 try
                 {
                     // Stops further callbacks before disposing the timer.
-                    _Calculagraph.Change(-1, -1);
+                    _Calculagraph.Change(Timeout.Infinite, Timeout.Infinite);
                     _Calculagraph.Dispose();
                     _Calculagraph = null;
                 }

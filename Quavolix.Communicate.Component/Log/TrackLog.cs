@@ -111,7 +111,7 @@ namespace Quavolix.Communicate.Component.Log
             {
                 try
                 {
-                    _Calculagraph.Change(-1, -1);
+                    _Calculagraph.Change(Timeout.Infinite, Timeout.Infinite);
                     _Calculagraph.Dispose();
                     _Calculagraph = null;
                 }
