@@ -53,15 +53,15 @@ namespace Quavolix.Communicate.Component.DGI
 			if (session.SessionData.PolValues[string.Empty].ContainsKey("PolId"))
 			{
 				string polCode = session.SessionData.PolValues[string.Empty]["PolId"][0];
-				Regedit(dgi, polCode);
+				RegistPollutant(dgi, polCode);
 			}
 			foreach (string key in session.SessionData.PolValues.Keys)
 			{
-				Regedit(dgi, key);
+				RegistPollutant(dgi, key);
 			}
 		}
 
-		private static void Regedit(Dgi dgi, string polCode)
+		private static void RegistPollutant(Dgi dgi, string polCode)
 		{
 			Pollutant pollutant = ConfigManager.GetPollutant(polCode);
 			if (pollutant != null)

@@ -149,10 +149,10 @@ namespace Quavolix.Communicate.Component.Protocol
             int I = 0;
             while (I < strlen)
             {
-                byte t1 = (byte)(CRCReg >> 8);
+                byte highByte = (byte)(CRCReg >> 8);
                 // Replaces the register with character XOR high byte, discarding the low byte, so
                 // this differs from the usual CRC-16 update.
-                CRCReg = (UInt16)((char)strData[I] ^ t1);
+                CRCReg = (UInt16)(strData[I] ^ highByte);
                 I = I + 1;
                 for (int J = 0; J < 8; J++)
                 {

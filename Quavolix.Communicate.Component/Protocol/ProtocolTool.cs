@@ -58,8 +58,6 @@ namespace Quavolix.Communicate.Component.Protocol
             if (packet == string.Empty || packet == "")
                 return string.Empty;
 
-            string[] values = new string[] { };
-
            int index= packet.IndexOf("MN=");
            if (index == -1)
                return string.Empty;
@@ -70,8 +68,7 @@ namespace Quavolix.Communicate.Component.Protocol
            int length= packet.IndexOf(";",index)-index;
            if (length > 0)
            {
-               string v = packet.Substring(index,length);
-               return v;
+               return packet.Substring(index,length);
            }  
 
             return string.Empty;

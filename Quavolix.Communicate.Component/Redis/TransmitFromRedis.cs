@@ -18,7 +18,7 @@ namespace Quavolix.Communicate.Component.Redis
         private string GetQN(string str)
         {
             string qnstr = string.Empty;
-            if (str.ToString().Contains("QN="))
+            if (str.Contains("QN="))
             {
                 string[] strsQN = Regex.Split(str, "QN=", RegexOptions.IgnoreCase);
                 if (strsQN.Length > 1)
@@ -28,7 +28,7 @@ namespace Quavolix.Communicate.Component.Redis
                         string[] getstr = strsQN[1].Split(';');
                         if (getstr.Length > 0)
                         {
-                            qnstr = getstr[0].ToString();
+                            qnstr = getstr[0];
                         }
                     }
                     catch { }
@@ -41,7 +41,7 @@ namespace Quavolix.Communicate.Component.Redis
         private string GetMN(string str)
         {
             string mnstr = string.Empty;
-            if (str.ToString().Contains("MN="))
+            if (str.Contains("MN="))
             {
                 string[] strsMN = Regex.Split(str, "MN=", RegexOptions.IgnoreCase);
                 if (strsMN.Length > 1)
@@ -51,7 +51,7 @@ namespace Quavolix.Communicate.Component.Redis
                         string[] getstr = strsMN[1].Split(';');
                         if (getstr.Length > 0)
                         {
-                            mnstr = getstr[0].ToString();
+                            mnstr = getstr[0];
                         }
                     }
                     catch
@@ -107,7 +107,7 @@ namespace Quavolix.Communicate.Component.Redis
                     }
                     catch (Exception ex)
                     {
-                        ExceptionLogger.Write("线程ipport：" + item.ToString() + "  初始化线程失败：" + ex.ToString());
+                        ExceptionLogger.Write("线程ipport：" + item + "  初始化线程失败：" + ex.ToString());
                     }
                 }
                 Thread.Sleep(30000);//每30秒线程工作一次
@@ -187,7 +187,7 @@ namespace Quavolix.Communicate.Component.Redis
                             if (values.Length < 3)
                             {
                                 ExceptionLogger.Write("格式不正确，无法转发：" + value);
-                                redis_WaitDB6.HDel(ipport.ToString(), item);
+                                redis_WaitDB6.HDel(ipport, item);
                                 continue;
                             }
                             // Entries for BuIP are copied to database 1 under their QN so a reply
@@ -211,7 +211,7 @@ namespace Quavolix.Communicate.Component.Redis
                                     redis_SendSuccess.HSet(values[1], item, value);
                                 }
                             }
-                            redis_WaitDB6.HDel(ipport.ToString(), item);
+                            redis_WaitDB6.HDel(ipport, item);
                         }
                     }
                 }
@@ -271,8 +271,8 @@ namespace Quavolix.Communicate.Component.Redis
                 {
                     for (int i = 0; i < packetslist.Count; i++)
                     {
-                        string packet = packetslist[i].ToString();
-                        if (packet.ToString().Contains("QN="))
+                        string packet = packetslist[i];
+                        if (packet.Contains("QN="))
                         {
                             string[] strsQN = Regex.Split(packet, "QN=", RegexOptions.IgnoreCase);
                             if (strsQN.Length > 1)
@@ -282,7 +282,7 @@ namespace Quavolix.Communicate.Component.Redis
                                     string[] getstr = strsQN[1].Split(';');
                                     if (getstr.Length > 0)
                                     {
-                                        string qnstr = getstr[0].ToString();
+                                        string qnstr = getstr[0];
                                         string value = redis_WaitResDB.Get(qnstr);
                                         // A QN with no waiting entry is logged and skipped; this
                                         // is also what happens to a repeated reply once the first

@@ -37,7 +37,7 @@ namespace Quavolix.Communicate.Component.Redis
         private string GetQN(string str)
         {
             string result = string.Empty;
-            if (str.ToString().Contains("QN="))
+            if (str.Contains("QN="))
             {
                 // Splitting case-insensitively means "qn=" also matches; the value is the text up
                 // to the next ';' or the rest of the string.
@@ -46,10 +46,10 @@ namespace Quavolix.Communicate.Component.Redis
                 {
                     try
                     {
-                        string[] chongfu = strSpl[1].Split(';');
-                        if (chongfu.Length > 0)
+                        string[] parts = strSpl[1].Split(';');
+                        if (parts.Length > 0)
                         {
-                            result = chongfu[0].ToString();
+                            result = parts[0];
                         }
                     }
                     catch 
@@ -70,17 +70,17 @@ namespace Quavolix.Communicate.Component.Redis
             //1、MN存储格式为ipport；
             //2、重传文件名格式为MN；
             //3、目录结构为：Redis\WaitSend\ip+port\*.log ;Redis\WaitResp\*.log; Redis\SendOver\*.log
-            if (str.ToString().Contains("MN="))
+            if (str.Contains("MN="))
             {
                 string[] strSpl = System.Text.RegularExpressions.Regex.Split(str, "MN=", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                 if (strSpl.Length > 1)
                 {
                     try
                     {
-                        string[] chongfu = strSpl[1].Split(';');
-                        if (chongfu.Length > 0)
+                        string[] parts = strSpl[1].Split(';');
+                        if (parts.Length > 0)
                         {
-                            result = chongfu[0].ToString();
+                            result = parts[0];
                         }
                     }
                     catch 
@@ -191,7 +191,7 @@ namespace Quavolix.Communicate.Component.Redis
                         // thread only, about once a second until DealReceived deletes it.
                         if ((ipPort == LogMsg[0].Replace(':', '-')) && (LogMsg.Length == 3))//这里IP加端口
                         {
-                            SendPackage(LogMsg[0], LogMsg[2].ToString());//已发送的参数信息，第三位才是真正的数据参数，重新发送
+                            SendPackage(LogMsg[0], LogMsg[2]);//已发送的参数信息，第三位才是真正的数据参数，重新发送
                             System.Threading.Thread.Sleep(30);
                         }
                     }
@@ -224,7 +224,7 @@ namespace Quavolix.Communicate.Component.Redis
                             if (BuIP == LogMsg[0].Split(':')[0])//判断前置IP地址，若为不转发的IP则直接缓存到resPath中
                             {
                                 File.Copy(files[iCounter], resPath + "\\" + Path.GetFileName(files[iCounter]), true);//将写入Wait中缓存的文件复制到Resp中
-                                SendPackage(LogMsg[0], LogMsg[2].ToString());
+                                SendPackage(LogMsg[0], LogMsg[2]);
                                 File.Delete(files[iCounter]);
                             }
                             else
@@ -232,7 +232,7 @@ namespace Quavolix.Communicate.Component.Redis
                                 // A failed send stops this folder's loop so later files keep their
                                 // order and are retried on the next pass instead of overtaking the
                                 // failed one.
-                                if (SendPackage(LogMsg[0], LogMsg[2].ToString()))
+                                if (SendPackage(LogMsg[0], LogMsg[2]))
                                 {
                                     string cpath = files[iCounter].Replace("WaitSend", "SendOver");
                                     if (!Directory.Exists(Path.GetDirectoryName(cpath)))
@@ -325,18 +325,18 @@ namespace Quavolix.Communicate.Component.Redis
                     {
                         for (int i = 0; i < packets.Count; i++)
                         {
-                            string response = packets[i].ToString(); 
-                            if (response.ToString().Contains("QN="))
+                            string response = packets[i]; 
+                            if (response.Contains("QN="))
                             {
                                 string[] strSpl = System.Text.RegularExpressions.Regex.Split(response, "QN=", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                                 if (strSpl.Length > 1)
                                 {
                                     try
                                     {
-                                        string[] chongfu = strSpl[1].Split(';');
-                                        if (chongfu.Length > 0)
+                                        string[] parts = strSpl[1].Split(';');
+                                        if (parts.Length > 0)
                                         {
-                                            string fileNameQn = chongfu[0].ToString();
+                                            string fileNameQn = parts[0];
                                             string contentFromFile = string.Empty;
                                             string resPath = string.Format("{0}Redis\\WaitResp\\{1}.log", AppDomain.CurrentDomain.BaseDirectory, fileNameQn);
                                             string resDir = Path.GetFullPath(string.Format("{0}Redis\\WaitResp", AppDomain.CurrentDomain.BaseDirectory));

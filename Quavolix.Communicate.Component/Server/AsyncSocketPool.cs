@@ -59,7 +59,7 @@ namespace Quavolix.Communicate.Component.Server
         //得到读取成功后的item------一段时间到了后可找到对应的item推送
         public ConcurrentDictionary<SocketAsyncEventArgs, DateTime> GetDicSocke()
         {
-            return socketDic != null ? socketDic : null;
+            return socketDic;
         }
 
     }

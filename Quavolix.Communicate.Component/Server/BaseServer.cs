@@ -353,13 +353,13 @@ namespace Quavolix.Communicate.Component.Server
 
         #region Monitor
 
-        private System.Action ac;
+        private System.Action monitor;
         public void StartSocketMonitor()
         {
-            ac = new Action(MonitorSockIsUsed);
+            monitor = new Action(MonitorSockIsUsed);
             // Runs the endless monitor loop on a thread-pool thread through the delegate's
             // asynchronous invoke.
-            ac.BeginInvoke(null, null);
+            monitor.BeginInvoke(null, null);
         }
 
         public void MonitorSockIsUsed()

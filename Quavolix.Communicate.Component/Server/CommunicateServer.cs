@@ -234,7 +234,7 @@ namespace Quavolix.Communicate.Component.Server
                 #region 停止Equip服务
 
                 es.Stop();
-                ((IDisposable)es).Dispose();
+                es.Dispose();
 
                 OperationLogger.Write("Equip服务停止成功");
 
@@ -243,7 +243,7 @@ namespace Quavolix.Communicate.Component.Server
                 #region 停止Client服务
 
                 cs.Stop();
-                ((IDisposable)cs).Dispose();
+                cs.Dispose();
 
                 OperationLogger.Write("Client服务停止成功");
 
@@ -252,7 +252,7 @@ namespace Quavolix.Communicate.Component.Server
                 #region 停止Transmit服务
 
                 ts.Stop();
-                ((IDisposable)ts).Dispose();
+                ts.Dispose();
 
                 OperationLogger.Write("Transmit服务停止成功");
 
