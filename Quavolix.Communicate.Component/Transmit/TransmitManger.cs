@@ -99,7 +99,7 @@ namespace Quavolix.Communicate.Component.Transmit
             {
                 return;
             }
-            bool b = true;
+            bool transmitted = true;
             StringBuffer strs = PackageTool.GetPackets(originalPackages);
             if (strs == null)
                 return;
@@ -109,12 +109,12 @@ namespace Quavolix.Communicate.Component.Transmit
             {
                 if (TransmitData(strs[i]) == false)
                 {
-                    b = false;
+                    transmitted = false;
                     break;
                 }
-                b = true;
+                transmitted = true;
             }
-            if (b)
+            if (transmitted)
                 return;
 
             List<IPEndPoint> ipPortList = getTargertIPPort(MN);
@@ -134,7 +134,7 @@ namespace Quavolix.Communicate.Component.Transmit
                     {
                         dataintext = ReplaceQN(strs[i], guid);
                     }
-                    string key_value = BuIP + ":" + tempPort.ToString() + ">" + MN + ">" + PackageTool.PackDatagramOfPacket(dataintext);
+                    string key_value = BuIP + ":" + tempPort + ">" + MN + ">" + PackageTool.PackDatagramOfPacket(dataintext);
                     RedisLog.WriteRedis(key_value, BuIP, tempPort, guid);
                 }
             }
@@ -155,9 +155,9 @@ namespace Quavolix.Communicate.Component.Transmit
                 // Split on "MN=" case-insensitively; a packet without MN= or CN= throws on index 1
                 // and counts as a failed write.
                 string[] MNs = System.Text.RegularExpressions.Regex.Split(strpackage, "MN=", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-                string MN = (MNs[1]).ToString().Split(';')[0];
+                string MN = MNs[1].Split(';')[0];
                 string[] CNs = System.Text.RegularExpressions.Regex.Split(strpackage, "CN=", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-                string CN = (CNs[1]).ToString().Split(';')[0];//COMMANDNUM
+                string CN = CNs[1].Split(';')[0];//COMMANDNUM
                 // Commands not listed in TransmitCN are reported as handled, so they never reach
                 // the Redis log path here.
                 if (!cns.ContainsKey(CN))
@@ -220,14 +220,14 @@ namespace Quavolix.Communicate.Component.Transmit
                     // Keeps everything from the first ';' after QN= onward, so "QN=123;ST=..."
                     // becomes "QN=<guid>;ST=...". The check is case-sensitive while the split is
                     // not.
-                    return string.Format("{0}QN={1}{2}", QNs[0], QN, QNs[1].ToString().Substring(QNs[1].ToString().IndexOf(";", 0), QNs[1].ToString().Length - QNs[1].ToString().IndexOf(";", 0)));
+                    return string.Format("{0}QN={1}{2}", QNs[0], QN, QNs[1].Substring(QNs[1].IndexOf(";", 0), QNs[1].Length - QNs[1].IndexOf(";", 0)));
                 }
                 else
                 {
                     return string.Format("QN={0};" + package, QN);
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // Any parse failure, e.g. QN= with no following ';', leaves the packet unchanged.
                 return package;
@@ -245,7 +245,7 @@ namespace Quavolix.Communicate.Component.Transmit
             {
                 // Key format "MN_ip:port", matching the keys rebuilt from cache files in the
                 // constructor.
-                string temp_mn = string.Format("{0}_{1}", MN, ip.ToString().ToString());
+                string temp_mn = string.Format("{0}_{1}", MN, ip.ToString());
                 // One queue per key: building a queue starts its send thread.
                 lock (QueueDic)
                 {
@@ -269,8 +269,7 @@ namespace Quavolix.Communicate.Component.Transmit
         /// <returns></returns>
         private List<IPEndPoint> getTargertIPPortALL(string MN)
         {
-            List<IPEndPoint> ipendpoint = tc.AllTransmitIPAndPointList;
-            return ipendpoint;
+            return tc.AllTransmitIPAndPointList;
         }
 
         private List<IPEndPoint> getTargertIPPort(string MN)
@@ -279,8 +278,8 @@ namespace Quavolix.Communicate.Component.Transmit
             // appears once.
             List<IPEndPoint> ipendpoint = new List<IPEndPoint>();
 
-            List<IPEndPoint> tempip1 = tc.AllTransmitIPAndPointList;
-            if (tempip1 != null) ipendpoint.AddRange(tempip1);
+            List<IPEndPoint> globalTargets = tc.AllTransmitIPAndPointList;
+            if (globalTargets != null) ipendpoint.AddRange(globalTargets);
 
             if (TransmitList.TransmitMNDic_IPEndPoint.ContainsKey(MN))
             {
@@ -312,7 +311,7 @@ namespace Quavolix.Communicate.Component.Transmit
                     transmitQueue.Dispose();
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 throw;
             }

@@ -117,7 +117,7 @@ namespace Quavolix.Communicate.Component.Transmit
                     {
                         slt = TansmitClientLinkManger.GetSocket(TargertIPEndPoint);
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
                         ExceptionLogger.Write("建立转发链路失败" + TargertIPEndPoint.ToString());
                         Thread.Sleep(30000);
